@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace TorveLia.Client.Windows;
+
+public partial class App : Application;
