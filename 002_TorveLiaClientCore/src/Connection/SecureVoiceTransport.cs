@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using TorveLia.Client.Core.Audio;
 using TorveLia.Protocol.V1;
 
 namespace TorveLia.Client.Core.Connection;
@@ -155,6 +156,22 @@ public sealed class SecureVoiceTransport : IDisposable
             Failed?.Invoke("Voice connection lost. Rejoin the channel to retry.");
     }
 
+    /// <summary>Sends one Opus frame as sender media; frames before the socket exists or after Dispose are dropped.</summary>
+    public void Send(long sequence, byte[] opusData)
+    {
+        Span<byte> plaintext = stackalloc byte[VoiceDatagramCipher.MaxPlaintextBytes];
+        lock (_gate)
+        {
+            if (_disposed || _outbound is null) return;
+            // The timestamp counts 48 kHz samples from this transport's first frame. The source is
+            // left 0 because the relay stamps the one it gave this session.
+            _firstSequence ??= sequence;
+            var timestamp = (uint)((sequence - _firstSequence.Value) * OpusVoiceEncoder.FrameSamples);
+            var length = VoiceDatagramCipher.WriteMedia(plaintext, 0, (ushort)sequence, timestamp, opusData);
+            SendPacket(plaintext[..length]);
+        }
+    }
+
     private void SendPacket(ReadOnlySpan<byte> plaintext)
     {
         // The stack buffer fits the largest sealed datagram, so callers must stay within
@@ -246,6 +263,17 @@ public sealed partial class VoiceDatagramCipher : IDisposable
         if (received > _highest) { var step = received - _highest; _seen = ((step >= 64 ? 0UL : _seen << (int)step) | 1UL); _highest = received; }
         else _seen |= 1UL << (int)age;
         length = payload; counter = received; return true;
+    }
+    /// <summary>Seals a datagram under the next send counter, the exact inverse of TryOpen, and returns its length.</summary>
+    public int Seal(ReadOnlySpan<byte> plaintext, Span<byte> packet)
+    {
+        // Counters start at 1 and rise by one per packet, so a nonce never repeats under this key.
+        var counter = ++_sent;
+        _sessionId.TryWriteBytes(packet);
+        BinaryPrimitives.WriteUInt64BigEndian(packet.Slice(TagBytes, 8), counter);
+        Span<byte> nonce = stackalloc byte[12]; nonce.Clear(); packet.Slice(16, 8).CopyTo(nonce[4..]);
+        _cipher.Encrypt(nonce, plaintext, packet.Slice(HeaderBytes, plaintext.Length), packet.Slice(HeaderBytes + plaintext.Length, TagBytes), packet[..HeaderBytes]);
+        return HeaderBytes + plaintext.Length + TagBytes;
     }
     /// <summary>Writes a compact media packet into a caller-owned buffer before sealing it in place.</summary>
     public static int WriteMedia(Span<byte> buffer, uint source, ushort sequence, uint timestamp, ReadOnlySpan<byte> opus)
