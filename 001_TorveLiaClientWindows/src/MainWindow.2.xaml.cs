@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Net.Http.Json;
+using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -10,7 +11,6 @@ using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Client.Windows.Security;
 using TorveLia.Protocol.V1;
-using RegistrationResponse = TorveLia.Protocol.V1.RegistrationResponse;
 using RegistrationSummary = TorveLia.Protocol.V1.RegistrationSummary;
 using Key = System.Windows.Input.Key;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
@@ -21,20 +21,48 @@ namespace TorveLia.Client.Windows;
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
-    /// Encrypted receipt file for account requests, kept beside the other per-user files under
-    /// LocalApplicationData\TorveLia.
+    /// The folder for every per-user file this window writes: the last --profile value, else
+    /// TORVELIA_DATA_DIRECTORY, else LocalApplicationData\TorveLia. Static, because field
+    /// initializers and the audio diagnostic log need it before any constructor runs.
+    /// </summary>
+    internal static string DataDirectory { get; } = ChosenDataDirectory() ??
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorveLia");
+
+    /// <summary>
+    /// Null when neither --profile nor TORVELIA_DATA_DIRECTORY names a folder.
+    /// </summary>
+    static string? ChosenDataDirectory()
+    {
+        var args = Environment.GetCommandLineArgs();
+        var data = Environment.GetEnvironmentVariable("TORVELIA_DATA_DIRECTORY");
+        // The loop stops one short of the end so a trailing --profile with no value is ignored
+        // rather than reading past the array.
+        for (var index = 0; index < args.Length - 1; index++)
+        {
+            if (string.Equals(args[index], "--profile", StringComparison.OrdinalIgnoreCase))
+            {
+                data = Path.GetFullPath(args[index + 1]);
+            }
+        }
+
+        // A --profile argument overrides the environment variable; with several, the last one
+        // wins. A blank value keeps the default data directory.
+        return string.IsNullOrWhiteSpace(data) ? null : data;
+    }
+
+    /// <summary>
+    /// Encrypted receipt file for account requests, kept beside the other per-user files in
+    /// DataDirectory.
     /// </summary>
     readonly WindowsCredentialStore _registrationReceiptStore = new(
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "registration-receipt.dat"));
+        Path.Combine(DataDirectory, "registration-receipt.dat"));
     readonly DispatcherTimer _accountNoticeTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     /// <summary>
     /// Registration ids already seen, so the same request is not reported twice.
     /// </summary>
     readonly HashSet<string> _knownRegistrationIds = [];
     readonly WindowsCredentialStore _trustedRecoveryStore = new(
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "trusted-recovery.dat"));
+        Path.Combine(DataDirectory, "trusted-recovery.dat"));
     readonly DispatcherTimer _soundSettingsSaveTimer = new() { Interval = TimeSpan.FromSeconds(0.5) };
     readonly AudioSettingsTransition _audioSettingsTransition = new();
     readonly WindowsMicrophoneMonitor _microphoneMonitor = new();
@@ -68,6 +96,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     readonly Dictionary<string, PrivateConversationWindow> _privateWindows = [];
     readonly Dictionary<string, ObservableCollection<ChatMessageViewModel>> _privateHistories = [];
     readonly Dictionary<string, string> _privateNames = [];
+    /// <summary>
+    /// Drafts being sent from conversation windows, by member id; the send callback fills and
+    /// clears an entry around each send.
+    /// </summary>
+    readonly Dictionary<string, string> _sendingPrivateWindows = [];
     readonly NotificationAudio _notificationAudio = new();
     readonly Dictionary<string, HashSet<string>> _soundPresence = [];
     readonly Dictionary<string, DateTimeOffset> _typingAlerts = [];
@@ -92,18 +125,25 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         InitializeComponent();
         DataContext = this;
+        // A chosen data folder is named in the title. Trailing separators are trimmed first,
+        // otherwise GetFileName would return an empty string for a path ending in a slash.
+        if (ChosenDataDirectory() is { } data)
+            Title = "TorveLia - " + Path.GetFileName(data.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        // Compact mode runs after InitializeComponent so it overrides the sizes set in XAML.
+        if (Environment.GetCommandLineArgs().Contains("--compact", StringComparer.OrdinalIgnoreCase))
+        {
+            Width = Math.Min(Width, 860);
+            Height = Math.Min(Height, 650);
+            MinWidth = 760;
+            MinHeight = 560;
+        }
 
-        var preferencePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "audio-preferences.json");
+        var preferencePath = Path.Combine(DataDirectory, "audio-preferences.json");
         _preferenceStore = new JsonMemberAudioPreferenceStore(preferencePath);
-        _audioDeviceStore = new JsonAudioDevicePreferenceStore(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "audio-devices.json"));
+        _audioDeviceStore = new JsonAudioDevicePreferenceStore(Path.Combine(DataDirectory, "audio-devices.json"));
 
-        _credentialStore = new WindowsCredentialStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "sign-in.dat"));
-        _deviceId = new DeviceIdentityStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "TorveLia", "device-id")).GetOrCreate();
+        _credentialStore = new WindowsCredentialStore(Path.Combine(DataDirectory, "sign-in.dat"));
+        _deviceId = new DeviceIdentityStore(Path.Combine(DataDirectory, "device-id")).GetOrCreate();
         // The server address comes from the command-line arguments (the executable path is
         // skipped) or from TORVELIA_SERVER_URL.
         var server = ClientServerAddress.Resolve(
@@ -114,7 +154,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _connection.ChannelMessageReceived += Connection_ChannelMessageReceived;
         _connection.ChannelPresenceChanged += Connection_ChannelPresenceChanged;
         _connection.ActivityReceived += a => Dispatcher.BeginInvoke(
-            () => AddActivity(a, announce: true));
+            () => AddActivity(a, speak: true));
         // The channel check drops boot notices for a channel this client has already left. State
         // is cleared before awaiting the voice stop, so events that arrive during the await
         // already see no joined channel.
@@ -130,15 +170,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             await _musicPlayer.DisposeAsync();
             MessageInput.IsEnabled = SendMessageButton.IsEnabled = false;
             await RefreshStudioAsync();
-            Announce("You were booted from the channel.", interruption: true);
+            Announce("You were booted from the channel.", addToHistory: true);
         });
         _connection.VoiceTransportFailed += message => Dispatcher.BeginInvoke(
-            () => Announce(message, interruption: true));
+            () => Announce(message, addToHistory: true));
         _connection.ChannelsChanged += Connection_ChannelsChanged;
         _connection.StudioChanged += action => Dispatcher.BeginInvoke(async () =>
         {
             if (action == "pause") PlayCue("pause");
-            await RefreshStudioAsync(handsChanged: action == "hand");
+            await RefreshStudioAsync(force: action == "hand");
             await SyncMicrophoneAsync();
         });
         _connection.MusicControlChanged += (channelId, action) => Dispatcher.BeginInvoke(async () =>
@@ -158,11 +198,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _connection.ProductionMessage += m => Dispatcher.BeginInvoke(() =>
         {
             ProductionMessages.Items.Add($"{m.SenderName}: {m.Text}");
-            Announce($"Production, {m.SenderName}: {m.Text}", interruption: true);
+            Announce($"Production, {m.SenderName}: {m.Text}", addToHistory: true);
         });
         _connection.AccountSessionRevoked += () => Dispatcher.BeginInvoke(() =>
         {
-            Announce("Your session ended. Sign in again.", interruption: true);
+            Announce("Your session ended. Sign in again.", addToHistory: true);
             SignOutButton_Click(this, new RoutedEventArgs(ButtonBase.ClickEvent));
         });
         _connection.AcceptPrivateMessage = Connection_PrivateMessageReceived;
@@ -182,7 +222,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _designPreview = Environment.GetCommandLineArgs()
             .Contains("--design-preview", StringComparer.OrdinalIgnoreCase);
         _channelRefreshTimer.Tick += async (_, _) => await RefreshChannelListAsync();
-        _accountNoticeTimer.Tick += async (_, _) => await CheckAccountNoticesAsync(announce: false);
+        _accountNoticeTimer.Tick += async (_, _) => await CheckAccountNoticesAsync(explicitCheck: false);
         _soundSettingsSaveTimer.Tick += async (_, _) => await SaveCurrentSoundSettingsAsync();
         DeviceNameTextBox.Text = Environment.MachineName;
         ServerAddressText.Text = $"Server: {server.Host}{server.AbsolutePath}";
@@ -215,7 +255,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             AudioDiagnosticLog.Write("Microphone monitoring stopped", ex);
             await SyncMicrophoneMonitorAsync();
             Announce("Hear yourself stopped because an audio device became unavailable.",
-                interruption: true);
+                addToHistory: true);
         });
         // Closing runs twice. The first close is cancelled while the exit cue plays. The second
         // close, made from finally with exitCueFinished set, is let through.
@@ -233,8 +273,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Yielding lets the Closing handler return before Close is called again. Calling Close
             // from inside Closing is not allowed in WPF.
             await Task.Yield();
-            try { await PlayCueAsync("exit",
-                    waitForReverb: false); }
+            try { await PlayCueAsync("exit"); }
             finally { exitCueFinished = true; Close(); }
         };
         // Timers stop before the final settings save so no tick runs against objects being

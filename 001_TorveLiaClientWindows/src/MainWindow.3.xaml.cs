@@ -161,7 +161,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             RefreshAudioDevices();
             await _connection.ConnectLiveAsync();
             foreach (var activity in await _connection.GetActivityAsync())
-                AddActivity(activity, announce: false);
+                AddActivity(activity, speak: false);
             _channelRefreshTimer.Start();
             _musicTimer.Start();
 
@@ -367,6 +367,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         if (NotificationSounds.IsChecked != true) _notificationAudio.Stop();
         QueueSoundSettingsSave();
     }
+
+    private void PreviewNotification_Click(object sender, RoutedEventArgs e) => PlayCue("chat");
 
     private async void People_Click(object sender, RoutedEventArgs e)
     {

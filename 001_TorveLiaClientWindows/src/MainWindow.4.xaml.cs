@@ -70,8 +70,6 @@ using StreamWriter = System.IO.StreamWriter;
 using TaskCompletionSource = System.Threading.Tasks.TaskCompletionSource;
 using WaitHandle = System.Threading.WaitHandle;
 using TorveLia.Client.Core;
-using TorveLia.Client.Core.Models;
-using TorveLia.Client.Core.Storage;
 using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Protocol;
@@ -267,6 +265,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         try { await _connection.SendProductionMessageAsync(_joinedChannel.Channel.Id, ProductionInput.Text); ProductionInput.Clear(); }
         catch (HttpRequestException) { Announce("Production messages are available to hosts, co-hosts, and producers.", true); }
     }
+    /// <summary>
+    /// As in the chat box, plain Enter sends and Shift+Enter is let through for a new line.
+    /// </summary>
+    private void ProductionInput_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) { e.Handled = true; SendProduction_Click(sender, e); } }
     private async void DeleteRecording_Click(object sender, RoutedEventArgs e)
     {
         if (_joinedChannel is not { } channel || RecordingsList.SelectedItem is not SavedRecording recording) return;
@@ -401,5 +403,39 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         catch (HttpRequestException) { Announce("The song could not be repositioned.", true); }
     }
     private async void MusicControl_Click(object sender, RoutedEventArgs e) { if (sender is Button { Tag: not null } button) await RunMusicCommandAsync(button.Tag.ToString()!); }
+
+    public sealed record ActivityItem(DateTimeOffset At, string Text)
+    {
+        public string Label => $"{Text}, {At.ToLocalTime():t}";
+
+        public override string ToString() => Label;
+    }
+
+    private sealed record QueuedSong(MusicTrack Track)
+    {
+        public string Label => Track.Title + ", added by " + Track.RequestedByName;
+
+        public override string ToString() => Label;
+    }
+
+    private sealed record StudioPerson(PodcastParticipant Participant)
+    {
+        /// <summary>
+        /// The consent note is left off for audience members, who are not asked to consent.
+        /// </summary>
+        public string Label => $"{Participant.Name}, {RoleName(Participant.Role)}{(!Participant.Consented && Participant.Role != "audience" ? ", awaiting consent" : "")}{(Participant.HandRaised ? ", hand raised" : "")}";
+
+        public override string ToString() => Label;
+    }
+
+    private sealed partial record SavedRecording(RecordingSummary Recording)
+    {
+        /// <summary>
+        /// A recording with zero audio tracks is flagged so the user knows it holds no sound.
+        /// </summary>
+        public string Label => $"Recording {Recording.CreatedAt.LocalDateTime:g}" + (Recording.AudioTracks == 0 ? ", no audio captured" : "");
+
+        public override string ToString() => Label;
+    }
 }
 #pragma warning restore CS0618

@@ -37,6 +37,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 {
     private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if (ConnectedPanel.Visibility == Visibility.Visible && e.KeyboardDevice.Modifiers == ModifierKeys.Alt)
+        {
+            // Alt+Right and Alt+Left clamp at the first and last tab instead of wrapping, and only
+            // apply while the connected panel is shown. With Alt held, WPF reports the arrow in
+            // SystemKey.
+            if (e.SystemKey == Key.Right) { MainTabs.SelectedIndex = Math.Min(MainTabs.Items.Count - 1, MainTabs.SelectedIndex + 1); e.Handled = true; return; }
+            if (e.SystemKey == Key.Left) { MainTabs.SelectedIndex = Math.Max(0, MainTabs.SelectedIndex - 1); e.Handled = true; return; }
+        }
         // Only Ctrl or Ctrl+Shift cycle tabs here; any other modifier mix falls through to the
         // checks below.
         if (e.Key == Key.Tab && ConnectedPanel.IsVisible &&
@@ -515,9 +523,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     consentFailed = true;
                 }
             }
-            // The studio view refreshes, and announces phrase changes, only when a consent choice
-            // was made.
-            await RefreshStudioAsync(announcePhraseChange: consent is not null);
+            // A consent choice forces the studio refresh, so the view waits for and shows that
+            // choice.
+            await RefreshStudioAsync(force: consent is not null);
             if (consent is not null) StudioTab.IsSelected = true;
             Messages.Clear();
             foreach (var message in history) Messages.Add(new ChatMessageViewModel(message));

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -113,9 +112,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     var audioChanged = node.Channel.AudioChannels != channel.AudioChannels;
                     node.Update(channel);
                     if (existingIndex != index) { ChannelTree.Move(existingIndex, index); }
-                    // Rejoins without an announcement when the joined channel's AudioChannels
+                    // Rejoins without the consent question when the joined channel's AudioChannels
                     // count changes, so audio is set up again for the new count.
-                    if (audioChanged && ReferenceEquals(_joinedChannel, node)) { await JoinChannelAsync(node, announceJoin: false); }
+                    if (audioChanged && ReferenceEquals(_joinedChannel, node)) { await JoinChannelAsync(node, askForConsent: false); }
                 }
 
                 Channels.Clear();
@@ -127,7 +126,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     _joinedChannel = null;
                     UpdateStudioTabVisibility();
                     var community = ChannelTree.FirstOrDefault(node => node.Channel.Id == "community");
-                    if (community is not null) { await JoinChannelAsync(community, announceJoin: true); }
+                    if (community is not null) { await JoinChannelAsync(community, askForConsent: true); }
                 }
             }
             catch (HttpRequestException)

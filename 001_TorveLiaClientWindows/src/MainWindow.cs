@@ -24,14 +24,14 @@ public partial class MainWindow
             // replace or clear the selections.
             var speakerId = (SpeakerList.SelectedItem as AudioDeviceViewModel)?.Id;
             var microphoneId = (MicrophoneList.SelectedItem as AudioDeviceViewModel)?.Id;
-            RefreshAudioDevices(announceMissing: false);
+            RefreshAudioDevices(announce: false);
 
             // The microphone was selected before the refresh but nothing is selected now, so it
             // was removed. The missing-device notice from the refresh is turned off so that only
             // this message is spoken.
             if (microphoneId is not null && MicrophoneList.SelectedItem is null)
             {
-                Announce("Selected microphone disconnected. Choose a microphone to speak.", interrupt: true);
+                Announce("Selected microphone disconnected. Choose a microphone to speak.", addToHistory: true);
             }
 
             // Settings are saved only when a selection actually changed. Hot-plugging an unrelated
@@ -54,19 +54,19 @@ public partial class MainWindow
     {
         if (SpeakerList.SelectedItem is not AudioDeviceViewModel speaker)
         {
-            Announce("Select a speaker first.", interrupt: true);
+            Announce("Select a speaker first.", addToHistory: true);
             return;
         }
 
         try
         {
-            Announce($"Testing {speaker.Name}.", interrupt: true);
+            Announce($"Testing {speaker.Name}.", addToHistory: true);
             await _audio.PlaySpeakerTestAsync(speaker.Id);
-            Announce("Speaker test finished.", interrupt: true);
+            Announce("Speaker test finished.", addToHistory: true);
         }
         catch (Exception exception) when (exception is InvalidOperationException or COMException)
         {
-            Announce("The speaker test failed. Refresh devices and try again.", interrupt: true);
+            Announce("The speaker test failed. Refresh devices and try again.", addToHistory: true);
         }
     }
 
@@ -201,7 +201,7 @@ public partial class MainWindow
             _microphoneStartFailed = true;
             PushToTalkStatus.Text = "Microphone unavailable.";
             Announce("Speaking was denied. In a podcast channel, give consent and have a host or speaker role.",
-                interrupt: true);
+                addToHistory: true);
         }
         catch (Exception exception) when (MicrophoneStartup.IsDeviceFailure(exception) ||
             exception is HttpRequestException)
@@ -210,7 +210,7 @@ public partial class MainWindow
             _microphoneStartFailed = true;
             PushToTalkStatus.Text = "Microphone unavailable.";
             Announce("Voice transmission could not start. Check the live connection and audio devices.",
-                interrupt: true);
+                addToHistory: true);
         }
         finally
         {
@@ -270,7 +270,7 @@ public partial class MainWindow
         _credentialStore.Clear();
         _trustedRecoveryStore.Clear();
         RememberSignInCheckBox.IsChecked = false;
-        Announce("Signed out.", interrupt: true);
+        Announce("Signed out.", addToHistory: true);
         UsernameTextBox.Focus();
     }
 
@@ -280,12 +280,12 @@ public partial class MainWindow
         try
         {
             System.Windows.Clipboard.SetText(message.AccessibleText);
-            Announce("Copied the selected message.", interrupt: true);
+            Announce("Copied the selected message.", addToHistory: true);
         }
         catch (Exception exception) when (exception is System.Runtime.InteropServices.ExternalException or
             System.Threading.ThreadStateException)
         {
-            Announce("Windows could not access the clipboard.", interrupt: true);
+            Announce("Windows could not access the clipboard.", addToHistory: true);
         }
     }
 
@@ -295,7 +295,7 @@ public partial class MainWindow
         MessageInput.Text = $"@{message.Message.SenderDisplayName} ";
         MessageInput.CaretIndex = MessageInput.Text.Length;
         MessageInput.Focus();
-        Announce($"Replying to {message.Message.SenderDisplayName}.", interrupt: true);
+        Announce($"Replying to {message.Message.SenderDisplayName}.", addToHistory: true);
     }
 
     private void PrivateMessage_Click(object sender, RoutedEventArgs e)
@@ -303,10 +303,10 @@ public partial class MainWindow
         // This is set during sign-out while private windows are being closed, and blocks new
         // conversations from opening in that state.
         if (_closingPrivateChats) { return; }
-        if (SelectedMember is null) { Announce("Select a member first.", interrupt: true); return; }
+        if (SelectedMember is null) { Announce("Select a member first.", addToHistory: true); return; }
         if (SelectedMember.MemberId == _connection.CurrentMember?.Id)
         {
-            Announce("Select someone other than yourself.", interrupt: true);
+            Announce("Select someone other than yourself.", addToHistory: true);
             return;
         }
 
@@ -351,11 +351,11 @@ public partial class MainWindow
             else
             {
                 PlayCue("chat_alert");
-                AppendActivity("Private", $"{message.SenderDisplayName}: {message.Text}");
+                AppendActivity($"Private message from {message.SenderDisplayName}: {message.Text}");
                 // Spoken previews are capped at 80 characters plus an ellipsis. For example, a
                 // 200-character message is read as its first 80 characters followed by "…".
                 var preview = message.Text.Length <= 80 ? message.Text : message.Text[..80] + "…";
-                Announce($"Private message from {message.SenderDisplayName}: {preview}", interrupt: true);
+                Announce($"Private message from {message.SenderDisplayName}: {preview}", addToHistory: false);
             }
             if (!opened)
             {
@@ -392,21 +392,28 @@ public partial class MainWindow
 
         var window = new PrivateConversationWindow(this, name, history, async text =>
         {
-            if (_designPreview)
+            // The draft is listed while it is sent, so a reply that arrives meanwhile counts as an
+            // open conversation even if this window has closed.
+            _sendingPrivateWindows[memberId] = text;
+            try
             {
-                // In design preview, a sent message is fed back as this client's own echo followed
-                // by a canned reply, so the window can be exercised without a server.
-                Connection_PrivateMessageReceived(new TorveLia.Protocol.V1.PrivateMessage(
-                    Guid.NewGuid().ToString("N"), "preview-self", "You", memberId, text,
-                    DateTimeOffset.Now));
-                Connection_PrivateMessageReceived(new TorveLia.Protocol.V1.PrivateMessage(
-                    Guid.NewGuid().ToString("N"), memberId, name, "preview-self",
-                    "Offline preview reply.", DateTimeOffset.Now));
+                if (_designPreview)
+                {
+                    // In design preview, a sent message is fed back as this client's own echo followed
+                    // by a canned reply, so the window can be exercised without a server.
+                    Connection_PrivateMessageReceived(new TorveLia.Protocol.V1.PrivateMessage(
+                        Guid.NewGuid().ToString("N"), "preview-self", "You", memberId, text,
+                        DateTimeOffset.Now));
+                    Connection_PrivateMessageReceived(new TorveLia.Protocol.V1.PrivateMessage(
+                        Guid.NewGuid().ToString("N"), memberId, name, "preview-self",
+                        "Offline preview reply.", DateTimeOffset.Now));
+                }
+                else
+                {
+                    await _connection.SendPrivateMessageAsync(memberId, text);
+                }
             }
-            else
-            {
-                await _connection.SendPrivateMessageAsync(memberId, text);
-            }
+            finally { _sendingPrivateWindows.Remove(memberId); }
         }, _designPreview ? null : () => _connection.NotifyTypingAsync(memberId))
         {
             ShowActivated = activate
@@ -422,6 +429,23 @@ public partial class MainWindow
         return window;
     }
 
+    /// <summary>
+    /// The name recorded when the conversation was opened; the id stands in if none was recorded.
+    /// </summary>
+    private string PrivateName(string memberId) =>
+        _privateNames.TryGetValue(memberId, out var name) ? name : memberId;
+
+    /// <summary>
+    /// Adds a message that arrived while a draft was being sent to the stored history, unless the
+    /// history is gone (sign-out) or already lists it.
+    /// </summary>
+    private void AppendPrivateHistoryIfNeeded(string memberId, TorveLia.Protocol.V1.PrivateMessage message)
+    {
+        if (_privateHistories.TryGetValue(memberId, out var history) &&
+            history.All(item => item.Message.Id != message.Id))
+            history.Add(PrivateConversationWindow.ToViewModel(message));
+    }
+
     private async void RefreshSessions_Click(object sender, RoutedEventArgs e)
     {
         await RefreshSessionsAsync();
@@ -435,24 +459,24 @@ public partial class MainWindow
             foreach (var session in await _connection.GetSessionsAsync())
             { Sessions.Add(new DeviceSessionViewModel(session)); }
         }
-        catch (HttpRequestException) { Announce("The device list could not be refreshed.", interrupt: true); }
+        catch (HttpRequestException) { Announce("The device list could not be refreshed.", addToHistory: true); }
     }
 
     private async void RevokeSession_Click(object sender, RoutedEventArgs e)
     {
         if (SessionList.SelectedItem is not DeviceSessionViewModel selected)
-        { Announce("Select a device first.", interrupt: true); return; }
+        { Announce("Select a device first.", addToHistory: true); return; }
         // The current session is not revoked here, because Sign out also clears the local state
         // and the stored credentials.
         if (selected.Session.IsCurrent)
-        { Announce("Use Sign out to remove this device's current session.", interrupt: true); return; }
+        { Announce("Use Sign out to remove this device's current session.", addToHistory: true); return; }
         try
         {
             await _connection.RevokeDeviceAsync(selected.Session.DeviceId);
             await RefreshSessionsAsync();
-            Announce($"Signed out {selected.Session.DeviceName}.", interrupt: true);
+            Announce($"Signed out {selected.Session.DeviceName}.", addToHistory: true);
         }
-        catch (HttpRequestException) { Announce("The selected device could not be signed out.", interrupt: true); }
+        catch (HttpRequestException) { Announce("The selected device could not be signed out.", addToHistory: true); }
     }
 
     private void Register_Click(object sender, RoutedEventArgs e)
@@ -492,7 +516,7 @@ public partial class MainWindow
             {
                 Announce(newRequests.Length == 1
                     ? $"New account request from {newRequests[0].DisplayName}. Review in Administration."
-                    : $"{newRequests.Length} new account requests. Review in Administration.", interrupt: true);
+                    : $"{newRequests.Length} new account requests. Review in Administration.", addToHistory: true);
             }
             // The previous selection is restored by id when that request still exists. Otherwise
             // the first row is selected, or no row when the list is empty.
@@ -504,7 +528,7 @@ public partial class MainWindow
         }
         catch (HttpRequestException)
         {
-            Announce("Account requests could not be refreshed.", interrupt: true);
+            Announce("Account requests could not be refreshed.", addToHistory: true);
         }
     }
 
@@ -527,7 +551,7 @@ public partial class MainWindow
     {
         if (RegistrationList.SelectedItem is not RegistrationRow selected)
         {
-            Announce("Select an account request.", interrupt: true);
+            Announce("Select an account request.", addToHistory: true);
             return;
         }
         if (System.Windows.MessageBox.Show(this,
@@ -541,14 +565,14 @@ public partial class MainWindow
         {
             await _connection.ReviewRegistrationAsync(selected.Request.Id, approve);
             await RefreshAdminMembersAsync();
-            Announce(approve ? "Account approved. They can now sign in." : "Request declined.", interrupt: true);
+            Announce(approve ? "Account approved. They can now sign in." : "Request declined.", addToHistory: true);
         }
         catch (HttpRequestException)
         {
             // After a failed review the request list is reloaded, so a request already handled
             // elsewhere disappears from the list.
             await RefreshRegistrationsAsync();
-            Announce("The request could not be reviewed. Refresh the account list and try again.", interrupt: true);
+            Announce("The request could not be reviewed. Refresh the account list and try again.", addToHistory: true);
         }
     }
 
@@ -572,7 +596,7 @@ public partial class MainWindow
             AdminMemberList.SelectedItem = AdminMembers.FirstOrDefault(item => item.Member.Id == selectedId) ??
                 AdminMembers.FirstOrDefault();
         }
-        catch (HttpRequestException) { Announce("The account list could not be refreshed.", interrupt: true); }
+        catch (HttpRequestException) { Announce("The account list could not be refreshed.", addToHistory: true); }
     }
 
     private void AdminMemberList_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -597,7 +621,7 @@ public partial class MainWindow
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected ||
             EditRole.SelectedItem is not ComboBoxItem roleItem)
         {
-            Announce("Select a non-owner account and role first.", interrupt: true);
+            Announce("Select a non-owner account and role first.", addToHistory: true);
             return;
         }
 
@@ -612,12 +636,12 @@ public partial class MainWindow
                     EditDisabled.IsChecked == true));
             await RefreshAdminMembersAsync();
             Announce($"Updated {EditDisplayName.Text}. They need to sign in again.",
-                interrupt: true);
+                addToHistory: true);
         }
         catch (HttpRequestException)
         {
             Announce("The account could not be updated. The owner and your current account are protected.",
-                interrupt: true);
+                addToHistory: true);
         }
     }
 
@@ -625,7 +649,7 @@ public partial class MainWindow
     {
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected)
         {
-            Announce("Select an account first.", interrupt: true);
+            Announce("Select an account first.", addToHistory: true);
             return;
         }
 
@@ -634,7 +658,7 @@ public partial class MainWindow
                 "Delete community account", MessageBoxButton.YesNo,
                 MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
-            Announce("Account deletion canceled.", interrupt: true);
+            Announce("Account deletion canceled.", addToHistory: true);
             return;
         }
 
@@ -642,12 +666,12 @@ public partial class MainWindow
         {
             await _connection.DeleteMemberAsync(selected.Member.Id);
             await RefreshAdminMembersAsync();
-            Announce($"Deleted {selected.Member.DisplayName}.", interrupt: true);
+            Announce($"Deleted {selected.Member.DisplayName}.", addToHistory: true);
         }
         catch (HttpRequestException)
         {
             Announce("The account was not deleted. The owner and your current account are protected.",
-                interrupt: true);
+                addToHistory: true);
         }
     }
 
@@ -656,7 +680,7 @@ public partial class MainWindow
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected ||
             BanDuration.SelectedItem is not ComboBoxItem duration)
         {
-            Announce("Select an account.", interrupt: true);
+            Announce("Select an account.", addToHistory: true);
             return;
         }
         // A permanent ban is sent only by the owner and only after confirmation. For anyone else
@@ -670,11 +694,11 @@ public partial class MainWindow
         try
         {
             await _connection.BanMemberAsync(selected.Member.Id, duration.Tag.ToString()!);
-            Announce($"Banned {selected.Member.DisplayName} for {duration.Content}.", interrupt: true);
+            Announce($"Banned {selected.Member.DisplayName} for {duration.Content}.", addToHistory: true);
         }
         catch (HttpRequestException)
         {
-            Announce("That account cannot be banned with those permissions.", interrupt: true);
+            Announce("That account cannot be banned with those permissions.", addToHistory: true);
         }
     }
 
@@ -682,17 +706,17 @@ public partial class MainWindow
     {
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected)
         {
-            Announce("Select an account.", interrupt: true);
+            Announce("Select an account.", addToHistory: true);
             return;
         }
         try
         {
             await _connection.UnbanMemberAsync(selected.Member.Id);
-            Announce("Ban removed.", interrupt: true);
+            Announce("Ban removed.", addToHistory: true);
         }
         catch (HttpRequestException)
         {
-            Announce("No removable ban was found. Permanent bans require the owner.", interrupt: true);
+            Announce("No removable ban was found. Permanent bans require the owner.", addToHistory: true);
         }
     }
 
@@ -713,7 +737,7 @@ public partial class MainWindow
         }
         catch (HttpRequestException)
         {
-            Announce("IP status is unavailable.", interrupt: true);
+            Announce("IP status is unavailable.", addToHistory: true);
         }
     }
 }

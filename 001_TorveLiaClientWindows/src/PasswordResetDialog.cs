@@ -1,4 +1,6 @@
 using System.Net;
+using System.Windows.Forms;
+using Window = System.Windows.Window;
 namespace TorveLia.Client.Windows;
 
 public sealed class PasswordResetDialog : Form

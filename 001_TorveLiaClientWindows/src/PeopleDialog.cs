@@ -1,4 +1,6 @@
+using System.Windows.Forms;
 using TorveLia.Protocol.V1;
+using Window = System.Windows.Window;
 namespace TorveLia.Client.Windows;
 
 public sealed class PeopleDialog : Form

@@ -6,7 +6,7 @@ using TorveLia.Protocol.V1;
 
 namespace TorveLia.Client.Windows.Audio;
 
-/// <summary>Synchronizes one cached track to wall-clock time.</summary>
+/// <summary>Synchronizes one cached track to the room's music position.</summary>
 public sealed class WindowsMusicPlayer : IAsyncDisposable
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -46,15 +46,14 @@ public sealed class WindowsMusicPlayer : IAsyncDisposable
 
     private async Task SynchronizeCoreAsync(ClientConnectionService connection, string channelId, string speakerId, MusicState state)
     {
-        // Anything other than playing with both a track and an epoch stops playback and releases
-        // it.
-        if (state.State != MusicState.StatePlaying || state.TrackId is null || state.PlaybackEpochUnixMilliseconds is null)
+        // Anything other than a current song that is not paused stops playback and releases it.
+        if (state.Current is null || state.Paused)
         {
             await DisposeCoreAsync();
             return;
         }
         // The same track on the same speaker that is still playing only has its volume refreshed.
-        if (_player is not null && _volume is not null && _trackId == state.TrackId && _speakerId == speakerId
+        if (_player is not null && _volume is not null && _trackId == state.Current.Id && _speakerId == speakerId
             && _player.PlaybackState == PlaybackState.Playing)
         {
             _volume.Volume = Volume;
@@ -62,21 +61,19 @@ public sealed class WindowsMusicPlayer : IAsyncDisposable
         }
         // Any other change rebuilds playback from scratch.
         await DisposeCoreAsync();
-        await connection.RoomAccess.ExtendMusicAsync(channelId);
-        _trackId = state.TrackId;
+        _trackId = state.Current.Id;
         _speakerId = speakerId;
         try
         {
             // Unique temporary file per start; DisposeCoreAsync deletes it.
             _path = Path.Combine(Path.GetTempPath(), $"torvelia-music-{Guid.NewGuid():N}.opus");
-            await connection.RoomAccess.WriteMusicTrackAsync(channelId, _path);
+            await connection.DownloadDecodedSongAsync(channelId, state.Current.Id, _path);
             _reader = new MediaFoundationReader(_path);
-            var origin = DateTimeOffset.FromUnixTimeMilliseconds(state.PlaybackEpochUnixMilliseconds.Value);
             using var deviceEnumerator = new MMDeviceEnumerator();
             _device = deviceEnumerator.GetDevice(speakerId);
-            // Seeks to the wall-clock position: 12 s after the epoch starts at 12 s, a time past
-            // the end clamps to the end, and a future epoch starts at 0.
-            var elapsed = DateTimeOffset.UtcNow - origin;
+            // Seeks to the room's position: 12 s into the song starts at 12 s, and a position past
+            // the end clamps to the end.
+            var elapsed = TimeSpan.FromSeconds(state.PositionSeconds);
             if (elapsed > TimeSpan.Zero)
                 _reader.CurrentTime = elapsed < _reader.TotalTime ? elapsed : _reader.TotalTime;
             InitializePlayback();

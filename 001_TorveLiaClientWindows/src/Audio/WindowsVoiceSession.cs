@@ -369,7 +369,7 @@ public sealed class WindowsVoiceSession(
         _echoReferenceDevice = null;
         _outbound = null;
         _sendTask = null;
-        recorder.Stop();
+        recorder.StopRecording();
         await recorder.DisposeAsync();
         // The writer is completed only after the recorder is disposed so no late callback writes
         // to a closed channel; the send task then drains queued frames and ends.
