@@ -43,7 +43,7 @@ public static class ClientServerAddress
                 break;
             }
         }
-        value ??= environmentValue;
+        if (string.IsNullOrWhiteSpace(value)) value = environmentValue;
 
         // Whitespace-only input counts as absent, and the default address goes through the same
         // HTTPS checks as parsed input.
