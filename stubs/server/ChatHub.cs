@@ -6,7 +6,7 @@ using TorveLia.Protocol.V1;
 
 namespace TorveLia.Stubs.Server;
 
-public sealed class ChatHub(ChatState state) : Hub {
+public sealed class ChatHub(ChatState state, VoiceRelay relay) : Hub {
     public override async Task OnConnectedAsync() {
         PrivateMessage[] waiting;
         Session session;
@@ -106,6 +106,19 @@ public sealed class ChatHub(ChatState state) : Hub {
         var account = Caller();
         lock (state) RequireJoined(channelId);
         await Clients.Group("channel:" + channelId).SendAsync("SpeakingStateChanged", new SpeakingState(channelId, account.Id, isSpeaking));
+    }
+
+    /// <summary>Opens a datagram voice session in the joined channel and announces its source to the others.</summary>
+    public async Task<DatagramVoiceAnswer> OpenDatagramVoice(string channelId) {
+        Caller();
+        DatagramVoiceAnswer answer;
+        VoiceSource source;
+        lock (state) {
+            RequireJoined(channelId);
+            (answer, source) = relay.Open(Context.ConnectionId, channelId);
+        }
+        await Clients.OthersInGroup("channel:" + channelId).SendAsync("VoiceSourceChanged", source);
+        return answer;
     }
 
     /// <summary>

@@ -15,6 +15,8 @@ public static class StandInServer {
         var builder = WebApplication.CreateBuilder(args);
         builder.Services.AddSingleton<ChatState>();
         builder.Services.AddSignalR();
+        builder.Services.AddSingleton<VoiceRelay>();
+        builder.Services.AddHostedService(services => services.GetRequiredService<VoiceRelay>());
         configure?.Invoke(builder);
         var app = builder.Build();
         var state = app.Services.GetRequiredService<ChatState>();
