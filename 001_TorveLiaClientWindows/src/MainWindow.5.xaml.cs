@@ -303,8 +303,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (ChannelBrowser.SelectedItem is MemberViewModel member)
         {
             // F10 with no modifier or with Shift opens the member menu from the keyboard, like the
-            // context-menu key.
-            if (e.Key == Key.F10 && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
+            // context-menu key. WPF reports F10 as a system key.
+            if (e.SystemKey == Key.F10 && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
             {
                 e.Handled = true;
                 if (BuildChannelContextMenu())
