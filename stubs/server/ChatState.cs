@@ -48,6 +48,8 @@ public sealed class ChatState {
     /// <summary>Private messages not yet acknowledged by their recipient.</summary>
     public Dictionary<string, PrivateMessage> PendingPrivate { get; } = [];
     public List<ActivityEvent> Activity { get; } = [];
+    /// <summary>The studio of each podcast channel that has been used.</summary>
+    public Dictionary<string, Studio> Studios { get; } = [];
 
     public ChatState(IConfiguration configuration) {
         var username = configuration["Owner:Username"];

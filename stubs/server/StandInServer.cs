@@ -37,6 +37,7 @@ public static class StandInServer {
         app.MapHub<ChatHub>("hubs/chat");
         MapAccount(app.MapGroup("api/v1"), state);
         AdminEndpoints.Map(app.MapGroup("api/v1"), state);
+        StudioEndpoints.Map(app.MapGroup("api/v1"), state);
         return app;
     }
 
