@@ -20,10 +20,10 @@ public sealed class StandInHost : IAsyncDisposable
 
     private StandInHost(WebApplication app) => _app = app;
 
-    public static async Task<StandInHost> StartAsync()
+    public static async Task<StandInHost> StartAsync(params string[] settings)
     {
         var app = StandInServer.Create(
-            [$"--Owner:Username={OwnerName}", $"--Owner:Password={OwnerPassword}"],
+            [$"--Owner:Username={OwnerName}", $"--Owner:Password={OwnerPassword}", .. settings],
             builder => builder.WebHost.UseTestServer());
         await app.StartAsync();
         return new StandInHost(app);

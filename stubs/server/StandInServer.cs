@@ -38,6 +38,7 @@ public static class StandInServer {
         MapAccount(app.MapGroup("api/v1"), state);
         AdminEndpoints.Map(app.MapGroup("api/v1"), state);
         StudioEndpoints.Map(app.MapGroup("api/v1"), state);
+        MusicEndpoints.Map(app.MapGroup("api/v1"), state);
         return app;
     }
 
