@@ -14,14 +14,14 @@ public static class AdminEndpoints {
     public static void Map(RouteGroupBuilder api, ChatState state) {
         api.MapGet("owner/members/{memberId}/ip", (string memberId, HttpContext context) => {
             lock (state) {
-                if (state.Accounts[CallerSession(context).AccountId].Role != "owner") return Results.StatusCode(StatusCodes.Status403Forbidden);
+                if (Caller(state, context).Role != "owner") return Results.StatusCode(StatusCodes.Status403Forbidden);
                 return state.Accounts.GetValueOrDefault(memberId)?.LastIp is { } ip ? Results.Ok(ip) : Results.NotFound();
             }
         });
 
         var admin = api.MapGroup("admin").AddEndpointFilter(async (context, next) => {
             lock (state) {
-                if (Caller(state, context.HttpContext).Role is not ("owner" or "administrator")) {
+                if (!Caller(state, context.HttpContext).Administers) {
                     return Results.StatusCode(StatusCodes.Status403Forbidden);
                 }
             }
@@ -177,8 +177,6 @@ public static class AdminEndpoints {
             return Results.NoContent();
         });
     }
-
-    static Account Caller(ChatState state, HttpContext context) => state.Accounts[CallerSession(context).AccountId];
 
     /// <summary>Refuses changes to an unknown member, the owner or the caller; null when allowed.</summary>
     static IResult? Protect(ChatState state, HttpContext context, string memberId) {

@@ -15,6 +15,7 @@ public sealed class Account {
     public bool IsDisabled { get; set; }
     public DateTimeOffset? BannedUntil { get; set; }
     public MemberIpStatus? LastIp { get; set; }
+    public bool Administers => Role is "owner" or "administrator";
 }
 
 public sealed record Session(string Token, string AccountId, string DeviceId, string DeviceName,

@@ -121,7 +121,7 @@ public static class MusicEndpoints {
                 if (!state.Channels.TryGetValue(channelId, out var channel)) return Results.NotFound();
                 var room = Room(channelId);
                 var before = room.Current;
-                var refused = change(room, state.Accounts[CallerSession(context).AccountId]);
+                var refused = change(room, Caller(state, context));
                 if (refused is not null) return refused;
                 if (room.Current is { } now && now != before) {
                     song = state.Record($"Now playing in {channel.Summary.Name}: {now.Title}, added by {now.RequestedByName}.", "song");
@@ -171,7 +171,7 @@ public static class MusicEndpoints {
         music.MapPost("control", (string channelId, MusicControl control, HttpContext context, IHubContext<ChatHub> hub) =>
             Change(channelId, context, hub, control.Action, (room, caller) => {
                 // Anyone may pause, resume or stop; a member skips only the song they added.
-                var allowed = Administers(caller) || control.Action switch {
+                var allowed = caller.Administers || control.Action switch {
                     "pause" or "resume" or "stop" => true,
                     "skip" => room.Current is null || room.Current.RequestedById == caller.Id,
                     _ => false
@@ -235,7 +235,7 @@ public static class MusicEndpoints {
         });
         api.MapDelete("music-library/{id}", (string id, HttpContext context) => {
             lock (state) {
-                if (!Administers(state.Accounts[CallerSession(context).AccountId])) return Results.StatusCode(StatusCodes.Status403Forbidden);
+                if (!Caller(state, context).Administers) return Results.StatusCode(StatusCodes.Status403Forbidden);
                 if (!library.ContainsKey(id)) return Results.NotFound();
                 // Rooms of deleted channels play to nobody, so their songs don't hold the library.
                 if (rooms.Where(r => state.Channels.ContainsKey(r.Key))
@@ -250,8 +250,6 @@ public static class MusicEndpoints {
         });
     }
 
-    static bool Administers(Account account) => account.Role is "owner" or "administrator";
-
     static MusicTrack Track(LibrarySong song, Account caller) =>
         new(ChatState.NewId(), song.Item.Title, caller.Id, caller.DisplayName, 0, song.Item.Id, song.Extension);
 
@@ -265,7 +263,7 @@ public static class MusicEndpoints {
     /// <summary>Changes a waiting song for its requester or an administrator; null when it went through.</summary>
     static IResult? Own(MusicRoom room, Account caller, string trackId, Action<MusicTrack> change) {
         if (room.Waiting.FirstOrDefault(t => t.Id == trackId) is not { } track) return Results.NotFound();
-        if (track.RequestedById != caller.Id && !Administers(caller)) return Results.StatusCode(StatusCodes.Status403Forbidden);
+        if (track.RequestedById != caller.Id && !caller.Administers) return Results.StatusCode(StatusCodes.Status403Forbidden);
         change(track);
         return null;
     }

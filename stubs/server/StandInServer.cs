@@ -44,6 +44,8 @@ public static class StandInServer {
 
     public static Session CallerSession(HttpContext context) => (Session)context.Items[typeof(Session)]!;
 
+    public static Account Caller(ChatState state, HttpContext context) => state.Accounts[CallerSession(context).AccountId];
+
     public static IResult Error(string message) => Results.BadRequest(new { error = message });
 
     /// <summary>Pushes AccountSessionRevoked to the live connections of each ended session.</summary>
@@ -106,7 +108,7 @@ public static class StandInServer {
                 if (request.Password.Length < 12) return Error("The password must be at least 12 characters long.");
                 registration = new Registration { Id = ChatState.NewId(), Token = ChatState.NewToken(), Request = request };
                 state.Registrations[registration.Id] = registration;
-                staff = [.. state.Accounts.Values.Where(a => a.Role is "owner" or "administrator").Select(a => "member:" + a.Id)];
+                staff = [.. state.Accounts.Values.Where(a => a.Administers).Select(a => "member:" + a.Id)];
             }
             await hub.Clients.Groups(staff).SendAsync("RegistrationSubmitted");
             return Results.Ok(new RegistrationReceipt(registration.Token));
@@ -150,7 +152,7 @@ public static class StandInServer {
             if (name.Length is < 1 or > 80) return Error("A display name has 1 to 80 characters.");
             MemberSummary member;
             lock (state) {
-                var account = state.Accounts[CallerSession(context).AccountId];
+                var account = Caller(state, context);
                 account.DisplayName = name;
                 member = state.Summary(account);
             }

@@ -126,7 +126,7 @@ public static class StudioEndpoints {
 
     /// <summary>Why the caller can't act in this studio, or null with the caller and the studio.</summary>
     static IResult? Refusal(ChatState state, HttpContext context, string channelId, out Account caller, out Studio studio) {
-        caller = state.Accounts[CallerSession(context).AccountId];
+        caller = Caller(state, context);
         studio = null!;
         if (!IsStudio(state, channelId)) return Refused("That is not a podcast channel.", StatusCodes.Status404NotFound);
         studio = StudioOf(state, channelId);
@@ -135,7 +135,7 @@ public static class StudioEndpoints {
     }
 
     static bool Manages(Account caller, StudioSeat seat) =>
-        caller.Role is "owner" or "administrator" || seat.Role is "host" or "co-host" or "producer";
+        caller.Administers || seat.Role is "host" or "co-host" or "producer";
 
     static IResult Refused(string reason, int status = StatusCodes.Status403Forbidden) => Results.Text(reason, statusCode: status);
 }
