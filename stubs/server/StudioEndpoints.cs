@@ -1,6 +1,8 @@
 // Stand-in for the TorveLia chat server: the studio of channels of kind "podcast": recording
-// consent, raised hands, studio roles, the recording's running state and markers, and production
-// messages. Refusals answer a plain-text body, which the client shows as it is.
+// consent, raised hands, studio roles, the recording's running state and markers, production
+// messages, and the saved recordings of the speakers' relayed voice frames. Refusals answer a
+// plain-text body, which the client shows as it is.
+using System.IO.Compression;
 using Microsoft.AspNetCore.SignalR;
 using TorveLia.Protocol.V1;
 using static TorveLia.Stubs.Server.StandInServer;
@@ -16,12 +18,15 @@ public sealed class StudioSeat {
 
 public sealed class Studio {
     double _elapsed;
-    DateTimeOffset _since;
+    DateTimeOffset _since, _started;
     public Dictionary<string, StudioSeat> Seats { get; } = [];
     /// <summary>The running recording, or empty when none runs.</summary>
     public string RecordingId { get; private set; } = "";
     public bool Paused { get; private set; }
     public List<string> Markers { get; } = [];
+    /// <summary>The running recording's frames of each captured member, by widened sequence.</summary>
+    public Dictionary<string, SortedList<long, byte[]>> Captured { get; } = [];
+    public List<(RecordingSummary Summary, byte[] Archive)> Recordings { get; } = [];
 
     public double ElapsedSeconds => RecordingId == "" ? 0 : _elapsed + (Paused ? 0 : (DateTimeOffset.UtcNow - _since).TotalSeconds);
 
@@ -29,14 +34,42 @@ public sealed class Studio {
 
     public void Start() {
         (RecordingId, Paused, _elapsed, _since) = (ChatState.NewId(), false, 0, DateTimeOffset.UtcNow);
+        _started = _since;
         Markers.Clear();
+        Captured.Clear();
+    }
+
+    /// <summary>Keeps a relayed frame while recording and not paused, from a member who consented to speak.</summary>
+    public void Capture(string memberId, long sequence, ReadOnlySpan<byte> opus) {
+        if (RecordingId == "" || Paused || !Seats.TryGetValue(memberId, out var seat) || !seat.Consented || seat.Role == "audience") return;
+        (Captured.TryGetValue(memberId, out var frames) ? frames : Captured[memberId] = new())[sequence] = opus.ToArray();
     }
 
     public void Pause() => (_elapsed, Paused) = (ElapsedSeconds, true);
 
     public void Resume() => (_since, Paused) = (DateTimeOffset.UtcNow, false);
 
-    public void Stop() => (RecordingId, Paused) = ("", false);
+    /// <summary>
+    /// Saves the recording as a zip with one entry per captured member, named by member id, that
+    /// holds the member's Opus frames in order, each after its length as a big-endian 16-bit number.
+    /// </summary>
+    public void Stop(string channelId) {
+        using var archive = new MemoryStream();
+        using (var zip = new ZipArchive(archive, ZipArchiveMode.Create)) {
+            foreach (var (memberId, frames) in Captured) {
+                using var entry = zip.CreateEntry(memberId + ".opus-frames").Open();
+                foreach (var frame in frames.Values) {
+                    entry.WriteByte((byte)(frame.Length >> 8));
+                    entry.WriteByte((byte)frame.Length);
+                    entry.Write(frame);
+                }
+            }
+        }
+        var bytes = archive.ToArray();
+        Recordings.Add((new RecordingSummary(RecordingId, channelId, _started, bytes.Length, Captured.Count), bytes));
+        (RecordingId, Paused) = ("", false);
+        Captured.Clear();
+    }
 }
 
 public static class StudioEndpoints {
@@ -49,7 +82,7 @@ public static class StudioEndpoints {
                 var studio = StudioOf(state, channelId);
                 var participants = state.Presence(channelId).Members.Select(member => {
                     var seat = studio.Seat(member.Id);
-                    return new PodcastParticipant(member.Id, member.DisplayName, seat.Role, seat.Consented, seat.HandRaised);
+                    return new PodcastParticipant(member.Id, member.DisplayName, seat.Role, seat.Consented, seat.HandRaised, studio.Captured.ContainsKey(member.Id));
                 });
                 return Results.Ok(new PodcastState(studio.RecordingId != "", studio.Paused, studio.RecordingId,
                     studio.ElapsedSeconds, [.. participants], [.. studio.Markers]));
@@ -92,7 +125,7 @@ public static class StudioEndpoints {
                         studio.Resume();
                         break;
                     case "stop":
-                        studio.Stop();
+                        studio.Stop(channelId);
                         break;
                     case "marker":
                         studio.Markers.Add($"{TimeSpan.FromSeconds(studio.ElapsedSeconds):hh\\:mm\\:ss} {action.Text}".TrimEnd());
@@ -116,6 +149,25 @@ public static class StudioEndpoints {
             await hub.Clients.Group("channel:" + channelId).SendAsync("ProductionMessage", new StudioMessage(name, message.Text));
             return Results.NoContent();
         });
+        api.MapGet("channels/{channelId}/podcast/recordings", (string channelId, HttpContext context) => {
+            lock (state) {
+                return RecordingsRefusal(state, context, channelId, out var studio) ?? Results.Ok(studio.Recordings.Select(r => r.Summary).ToList());
+            }
+        });
+        api.MapGet("channels/{channelId}/podcast/recordings/{id}", (string channelId, string id, HttpContext context) => {
+            lock (state) {
+                var refused = RecordingsRefusal(state, context, channelId, out var studio);
+                if (refused is not null) return refused;
+                var archive = studio.Recordings.FirstOrDefault(r => r.Summary.Id == id).Archive;
+                return archive is null ? Results.NotFound() : Results.File(archive, "application/zip", id + ".zip");
+            }
+        });
+        api.MapDelete("channels/{channelId}/podcast/recordings/{id}", (string channelId, string id, HttpContext context) => {
+            lock (state) {
+                return RecordingsRefusal(state, context, channelId, out var studio)
+                    ?? (studio.Recordings.RemoveAll(r => r.Summary.Id == id) > 0 ? Results.NoContent() : Results.NotFound());
+            }
+        });
     }
 
     static bool IsStudio(ChatState state, string channelId) =>
@@ -133,6 +185,11 @@ public static class StudioEndpoints {
         var callerId = caller.Id;
         return state.Presence(channelId).Members.Any(m => m.Id == callerId) ? null : Refused("Join the studio first.");
     }
+
+    /// <summary>Saved recordings are for administrators, as the window fetches them only for them.</summary>
+    static IResult? RecordingsRefusal(ChatState state, HttpContext context, string channelId, out Studio studio) =>
+        Refusal(state, context, channelId, out var caller, out studio)
+        ?? (caller.Administers ? null : Refused("Saved recordings are for administrators."));
 
     static bool Manages(Account caller, StudioSeat seat) =>
         caller.Administers || seat.Role is "host" or "co-host" or "producer";

@@ -1,6 +1,7 @@
 // Stand-in for the TorveLia chat server: the encrypted UDP voice relay on 127.0.0.1. Each hub
 // connection that opens voice gets one datagram session; the relay learns its address from its
-// probes and seals a copy of each media frame for the channel's other sessions.
+// probes and seals a copy of each media frame for the channel's other sessions; a podcast studio
+// that is recording keeps it too.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -83,6 +84,7 @@ public sealed class VoiceRelay(ChatState state, IConfiguration configuration) : 
                     var wide = sender.Sequence is { } highest ? highest + (short)(sequence - (ushort)highest) : sequence;
                     sender.Sequence = Math.Max(wide, sender.Sequence ?? wide);
                     var opus = plaintext.AsSpan(VoiceDatagramCipher.MediaHeaderBytes, length - VoiceDatagramCipher.MediaHeaderBytes);
+                    if (state.Studios.TryGetValue(sender.Source.ChannelId, out var studio)) studio.Capture(sender.Source.MemberId, wide, opus);
                     relayed[0] = VoiceDatagramCipher.Media;
                     BinaryPrimitives.WriteUInt32BigEndian(relayed.AsSpan(1), sender.Source.SourceId);
                     BinaryPrimitives.WriteInt64BigEndian(relayed.AsSpan(5), wide);
