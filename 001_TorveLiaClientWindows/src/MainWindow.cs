@@ -139,6 +139,7 @@ public partial class MainWindow
             }
 
             var joined = _joinedChannel;
+            var wasTransmitting = _voice.IsTransmitting;
             // A podcast channel allows speaking only while _podcastMaySpeak is set. Any other
             // channel kind allows speaking once joined.
             var allowed = joined is not null && (joined.Channel.Kind != "podcast" || _podcastMaySpeak);
@@ -148,6 +149,7 @@ public partial class MainWindow
             if (joined is not null && !_connection.IsVoiceReady)
             {
                 await _voice.StopTransmittingAsync();
+                if (wasTransmitting) await _connection.SetSpeakingAsync(joined.Channel.Id, false);
                 PushToTalkStatus.Text = "UDP voice unavailable. Rejoin the channel to retry.";
                 return;
             }
@@ -161,6 +163,7 @@ public partial class MainWindow
                 SpeakerList.SelectedItem is not AudioDeviceViewModel speaker)
             {
                 await _voice.StopTransmittingAsync();
+                if (wasTransmitting && joined is not null) await _connection.SetSpeakingAsync(joined.Channel.Id, false);
                 // Clearing the failure flag here means the next qualifying state, such as pressing
                 // the key again, gets a fresh start attempt.
                 _microphoneStartFailed = false;
@@ -190,6 +193,7 @@ public partial class MainWindow
             // joined cannot be null here, because allowed is false whenever joined is null and
             // that case returns above.
             await _voice.StartTransmittingAsync(joined!.Channel.Id, microphone.Id, speaker.Id);
+            await _connection.SetSpeakingAsync(joined.Channel.Id, true);
             PushToTalkStatus.Text = MicrophoneMode.SelectedIndex == 1
                 ? "Open microphone: transmitting."
                 : "Push-to-talk: transmitting.";

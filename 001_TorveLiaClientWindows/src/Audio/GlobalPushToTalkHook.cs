@@ -13,6 +13,9 @@ public sealed class GlobalPushToTalkHook : IDisposable
     private const int WhKeyboardLl = 13;
     private const int WmKeyDown = 0x0100;
     private const int WmKeyUp = 0x0101;
+    // F10 arrives as a system key.
+    private const int WmSysKeyDown = 0x0104;
+    private const int WmSysKeyUp = 0x0105;
 
     private readonly HookProc _callback;
     private readonly DispatcherTimer _safetyTimer;
@@ -60,8 +63,8 @@ public sealed class GlobalPushToTalkHook : IDisposable
         // virtual-key code.
         if (code >= 0 && Marshal.ReadInt32(data) == _virtualKey)
         {
-            if (message == WmKeyDown) SetPressed(true);
-            else if (message == WmKeyUp) SetPressed(false);
+            if (message is WmKeyDown or WmSysKeyDown) SetPressed(true);
+            else if (message is WmKeyUp or WmSysKeyUp) SetPressed(false);
         }
         // Always forwards, so other hooks and applications still receive the key.
         return CallNextHookEx(_hook, code, message, data);

@@ -166,13 +166,11 @@ public sealed class WindowsVoiceSession(
         try
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            // Starting transmission also stops listening, so the session captures or plays, never
-            // both.
+            // Starting transmission replaces any earlier one; playback keeps running beside capture,
+            // which uses the speaker as its echo-cancellation reference.
             await StopTransmittingCoreAsync();
-            await StopListeningCoreAsync();
 
             _channelId = channelId;
-            _mixer.Reset();
             var microphone = _enumerator.GetDevice(microphoneId);
             MMDevice? echoReference = null;
             // A missing speaker is not fatal; the microphone itself is passed as the echo
@@ -185,10 +183,6 @@ public sealed class WindowsVoiceSession(
 
             var recorder = capturedRecorder;
             AttachRecorder(recorder, outbound.Writer);
-            // The playback device was already disposed by StopListeningCoreAsync; this clears any
-            // leftover reference.
-            _playbackDevice?.Dispose();
-            _playbackDevice = null;
             _recorder = recorder;
             _captureDevice = microphone;
             _echoReferenceDevice = echoReference;
