@@ -38,6 +38,16 @@ public sealed class ChatJobsTests
         Assert.Equal(["online", "online"], roster.Members.Select(m => m.Presence));
         Assert.Contains(await bob.GetActivityAsync(), a => a.Text.Contains("joined"));
         Assert.All(await bob.GetPeopleAsync(), p => Assert.Equal("online", p.Presence));
+
+        // Bob's channel tree also follows channels he is not in: an arrival and a new display name.
+        var lounge = await owner.CreateChannelAsync(new("Lounge", "voice", null));
+        var carol = await host.MemberAsync(owner, "carol");
+        var arrival = Next<ChannelPresence>(h => bob.ChannelPresenceChanged += h);
+        await carol.JoinChannelAsync(lounge.Id);
+        Assert.Equal((lounge.Id, carol.CurrentMember!.Id), ((await arrival).ChannelId, Assert.Single((await arrival).Members).Id));
+        var renamed = Next<ChannelPresence>(h => bob.ChannelPresenceChanged += h);
+        await carol.ChangeDisplayNameAsync("Carol C");
+        Assert.Equal("Carol C", Assert.Single((await renamed).Members).DisplayName);
     }
 
     [Fact]

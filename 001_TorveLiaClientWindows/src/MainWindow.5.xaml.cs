@@ -39,11 +39,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (ConnectedPanel.Visibility == Visibility.Visible && e.KeyboardDevice.Modifiers == ModifierKeys.Alt)
         {
-            // Alt+Right and Alt+Left clamp at the first and last tab instead of wrapping, and only
-            // apply while the connected panel is shown. With Alt held, WPF reports the arrow in
-            // SystemKey.
-            if (e.SystemKey == Key.Right) { MainTabs.SelectedIndex = Math.Min(MainTabs.Items.Count - 1, MainTabs.SelectedIndex + 1); e.Handled = true; return; }
-            if (e.SystemKey == Key.Left) { MainTabs.SelectedIndex = Math.Max(0, MainTabs.SelectedIndex - 1); e.Handled = true; return; }
+            // Alt+Right and Alt+Left step over the visible, enabled tabs and clamp at the first and
+            // last of them instead of wrapping, and only apply while the connected panel is shown.
+            // With Alt held, WPF reports the arrow in SystemKey.
+            var reachable = MainTabs.Items.OfType<TabItem>().Where(tab => tab.IsVisible && tab.IsEnabled).ToList();
+            var at = MainTabs.SelectedItem is TabItem shown ? reachable.IndexOf(shown) : -1;
+            if (e.SystemKey == Key.Right) { reachable[Math.Min(reachable.Count - 1, at + 1)].IsSelected = true; e.Handled = true; return; }
+            if (e.SystemKey == Key.Left) { reachable[Math.Max(0, at - 1)].IsSelected = true; e.Handled = true; return; }
         }
         // Only Ctrl or Ctrl+Shift cycle tabs here; any other modifier mix falls through to the
         // checks below.

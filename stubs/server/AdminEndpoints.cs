@@ -50,7 +50,7 @@ public static class AdminEndpoints {
                 if (account.IsDisabled) ended = state.EndSessions(memberId);
                 member = state.Summary(account);
             }
-            await hub.Clients.Group("member:" + memberId).SendAsync("ProfileChanged", member);
+            await ChatHub.ProfileChangedAsync(hub.Clients, state, member);
             await RevokedAsync(hub, ended);
             return Results.NoContent();
         });

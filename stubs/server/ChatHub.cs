@@ -122,8 +122,8 @@ public sealed class ChatHub(ChatState state, VoiceRelay relay) : Hub {
     }
 
     /// <summary>
-    /// Pushes the channel's roster to its members and, when text is given, records it as activity
-    /// and pushes it to everyone.
+    /// Pushes the channel's roster to everyone, whose channel trees list every channel's members,
+    /// and, when text is given, records it as activity and pushes it to everyone.
     /// </summary>
     public static async Task PresenceChangedAsync(IHubClients<IClientProxy> clients, ChatState state, string channelId, string? activity) {
         ChannelPresence presence;
@@ -132,8 +132,16 @@ public sealed class ChatHub(ChatState state, VoiceRelay relay) : Hub {
             presence = state.Presence(channelId);
             if (activity is not null) entry = state.Record(activity);
         }
-        await clients.Group("channel:" + channelId).SendAsync("ChannelPresenceChanged", presence);
+        await clients.All.SendAsync("ChannelPresenceChanged", presence);
         if (entry is not null) await clients.All.SendAsync("ActivityReceived", entry);
+    }
+
+    /// <summary>Pushes a changed profile to its member and the rosters of the member's channels, which show its name.</summary>
+    public static async Task ProfileChangedAsync(IHubClients<IClientProxy> clients, ChatState state, MemberSummary member) {
+        await clients.Group("member:" + member.Id).SendAsync("ProfileChanged", member);
+        string[] channels;
+        lock (state) channels = [.. state.Joined.Where(j => state.AccountOfConnection(j.Key)?.Id == member.Id).Select(j => j.Value).Distinct()];
+        foreach (var channelId in channels) await PresenceChangedAsync(clients, state, channelId, null);
     }
 
     string ChannelName(string channelId) {

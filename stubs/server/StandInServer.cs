@@ -156,7 +156,7 @@ public static class StandInServer {
                 account.DisplayName = name;
                 member = state.Summary(account);
             }
-            await hub.Clients.Group("member:" + member.Id).SendAsync("ProfileChanged", member);
+            await ChatHub.ProfileChangedAsync(hub.Clients, state, member);
             return Results.Ok(member);
         });
         api.MapGet("people", () => {
