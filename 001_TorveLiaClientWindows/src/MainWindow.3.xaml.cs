@@ -43,6 +43,15 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 UsernameTextBox.Text = savedCredential.Username;
                 PasswordInput.Password = savedCredential.Password;
                 RememberSignInCheckBox.IsChecked = true;
+                // Sign-in ends recovery trust when this box is unticked, so trust saved for the same
+                // username is kept. An unreadable trust file only leaves it unticked, as before.
+                try
+                {
+                    if (string.Equals((await _trustedRecoveryStore.GetAsync())?.Username, savedCredential.Username,
+                        StringComparison.OrdinalIgnoreCase)) TrustRecoveryCheckBox.IsChecked = true;
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+                    or System.Security.Cryptography.CryptographicException or JsonException) { }
                 Announce("Signing in automatically.");
                 // Raising Click reuses the normal sign-in path, including its checks. Returning
                 // skips focusing the empty username box.
