@@ -162,6 +162,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void RenameChannel_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Channel rename preview: no server connection."); return; }
         if (_browsedChannel is not null)
         {
             await RenameChannelAsync(_browsedChannel);
@@ -190,6 +191,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void CreateChannel_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Channel creation preview: no server connection."); return; }
         // The kind is read from the selected item's Tag, so a missing selection or a blank name is
         // refused before any parsing.
         if (NewChannelKind.SelectedItem is not ComboBoxItem kind || string.IsNullOrWhiteSpace(NewChannelName.Text))
@@ -237,6 +239,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void DeleteChannel_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Channel removal preview: no server connection."); return; }
         var channel = _browsedChannel;
         if (channel is null)
         {
@@ -259,6 +262,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void SetChannelSound_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Channel sound preview: no server connection."); return; }
         var channel = _browsedChannel;
         if (channel is null)
         {

@@ -224,6 +224,7 @@ public partial class MainWindow
 
     private async void SignOutButton_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Sign-out preview: the saved sign-in is kept.", addToHistory: true); return; }
         PlayCue("exit");
         _hearYourselfRequested = false;
         await SyncMicrophoneMonitorAsync();
@@ -452,6 +453,7 @@ public partial class MainWindow
 
     private async void RefreshSessions_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Devices list preview: no server connection.", addToHistory: true); return; }
         await RefreshSessionsAsync();
     }
 
@@ -468,6 +470,7 @@ public partial class MainWindow
 
     private async void RevokeSession_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Device sign-out preview: no server connection.", addToHistory: true); return; }
         if (SessionList.SelectedItem is not DeviceSessionViewModel selected)
         { Announce("Select a device first.", addToHistory: true); return; }
         // The current session is not revoked here, because Sign out also clears the local state
@@ -538,16 +541,19 @@ public partial class MainWindow
 
     private async void RefreshRegistrations_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Requests preview: no server connection.", addToHistory: true); return; }
         await RefreshRegistrationsAsync();
     }
 
     private async void ApproveRegistration_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Approval preview: no server connection.", addToHistory: true); return; }
         await ReviewRegistrationAsync(true);
     }
 
     private async void DeclineRegistration_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Decline preview: no server connection.", addToHistory: true); return; }
         await ReviewRegistrationAsync(false);
     }
 
@@ -582,6 +588,7 @@ public partial class MainWindow
 
     private async void RefreshAdminMembers_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Accounts preview: no server connection.", addToHistory: true); return; }
         await RefreshAdminMembersAsync();
     }
 
@@ -622,6 +629,7 @@ public partial class MainWindow
 
     private async void UpdateMember_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Account save preview: no server connection.", addToHistory: true); return; }
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected ||
             EditRole.SelectedItem is not ComboBoxItem roleItem)
         {
@@ -651,6 +659,7 @@ public partial class MainWindow
 
     private async void DeleteMember_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Account removal preview: no server connection.", addToHistory: true); return; }
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected)
         {
             Announce("Select an account first.", addToHistory: true);
@@ -681,6 +690,7 @@ public partial class MainWindow
 
     private async void BanMember_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Ban preview: no server connection.", addToHistory: true); return; }
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected ||
             BanDuration.SelectedItem is not ComboBoxItem duration)
         {
@@ -708,6 +718,7 @@ public partial class MainWindow
 
     private async void UnbanMember_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("Ban removal preview: no server connection.", addToHistory: true); return; }
         if (AdminMemberList.SelectedItem is not AdminMemberViewModel selected)
         {
             Announce("Select an account.", addToHistory: true);
@@ -726,6 +737,7 @@ public partial class MainWindow
 
     private async void MemberIp_Click(object sender, RoutedEventArgs e)
     {
+        if (_designPreview) { Announce("IP status preview: no server connection.", addToHistory: true); return; }
         // The IP lookup is owner-only, and the handler does nothing for other roles.
         if (!IsOwner || AdminMemberList.SelectedItem is not AdminMemberViewModel selected)
         {
