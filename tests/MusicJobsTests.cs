@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using TorveLia.Client.Core.Connection;
 using TorveLia.Protocol.V1;
 using static TorveLia.Client.Core.Tests.StandInHost;
@@ -26,10 +27,12 @@ public sealed class MusicJobsTests
         await bob.UploadSongAsync("community", Song(folder, "third.ogg"));
         var state = await bob.GetMusicAsync("community");
         // Bob hasn't had a turn yet, so his song comes before the owner's second.
-        Assert.Equal(("first", false), (state.Current!.Title, state.Paused));
+        Assert.Equal(("first", 5.0, false), (state.Current!.Title, state.Current.DurationSeconds, state.Paused));
         Assert.Equal(["third", "second"], state.Queue.Select(t => t.Title));
+        // The decoded audio the window plays is Ogg Opus; the source is the file as uploaded.
         await bob.DownloadDecodedSongAsync("community", state.Current.Id, folder.File("decoded"));
-        Assert.Equal(File.ReadAllBytes(folder.File("first.mp3")), File.ReadAllBytes(folder.File("decoded")));
+        var decoded = File.ReadAllBytes(folder.File("decoded"));
+        Assert.Equal(("OggS", "OpusHead"), (Encoding.ASCII.GetString(decoded, 0, 4), Encoding.ASCII.GetString(decoded, 28, 8)));
         await bob.DownloadSongAsync("community", state.Queue[0].Id, folder.File("source"));
         Assert.Equal(File.ReadAllBytes(folder.File("third.ogg")), File.ReadAllBytes(folder.File("source")));
 
@@ -41,10 +44,10 @@ public sealed class MusicJobsTests
         await Task.Delay(100);
         var later = await bob.GetMusicAsync("community");
         Assert.Equal((true, paused.PositionSeconds), (later.Paused, later.PositionSeconds));
-        await owner.ControlMusicAsync("community", new MusicControl("seek", 30));
+        await owner.ControlMusicAsync("community", new MusicControl("seek", 3));
         await bob.ControlMusicAsync("community", new MusicControl("resume"));
         await Task.Delay(200);
-        Assert.InRange((await bob.GetMusicAsync("community")).PositionSeconds, 30.15, 35);
+        Assert.InRange((await bob.GetMusicAsync("community")).PositionSeconds, 3.15, 5);
 
         await owner.ControlMusicAsync("community", new MusicControl("skip"));
         Assert.Equal("third", (await bob.GetMusicAsync("community")).Current!.Title);
@@ -55,12 +58,16 @@ public sealed class MusicJobsTests
 
         // Stopped, the queue holds new songs until someone resumes it.
         await bob.ControlMusicAsync("community", new MusicControl("stop"));
-        await bob.UploadSongAsync("community", Song(folder, "fourth.mp3"));
+        await bob.UploadSongAsync("community", Song(folder, "fourth.mp3", seconds: 1));
         state = await bob.GetMusicAsync("community");
         Assert.Equal((null, true, 1), (state.Current, state.Paused, state.Queue.Count));
         await bob.ControlMusicAsync("community", new MusicControl("resume"));
         Assert.Equal("fourth", (await bob.GetMusicAsync("community")).Current!.Title);
-        Assert.Equal(["first", "third", "first", "fourth"],
+        // Once its length has played, the next song takes over as a skip does.
+        await owner.UploadSongAsync("community", Song(folder, "fifth.mp3"));
+        await Task.Delay(1100);
+        Assert.Equal("fifth", (await bob.GetMusicAsync("community")).Current!.Title);
+        Assert.Equal(["first", "third", "first", "fourth", "fifth"],
             (await bob.GetActivityAsync()).Where(a => a.Kind == "song").Select(a => a.Text.Split(": ")[1].Split(',')[0]));
     }
 
@@ -107,8 +114,9 @@ public sealed class MusicJobsTests
         using var folder = new TempFolder();
         var owner = await host.OwnerAsync();
         var song = Song(folder, "song.mp3");
-        // One playing and ten waiting fill the owner's share.
+        // One playing and ten waiting fill the owner's share; paused, no song plays out meanwhile.
         for (var i = 0; i < 11; i++) await owner.UploadSongAsync("community", song);
+        await owner.ControlMusicAsync("community", new MusicControl("pause"));
         await QueueFull(() => owner.UploadSongAsync("community", song));
 
         for (var m = 0; m < 5; m++)
@@ -124,7 +132,8 @@ public sealed class MusicJobsTests
     [Fact]
     public async Task FullStorageAnswersTheTextTheClientStopsUploadingOn()
     {
-        await using var host = await StartAsync("--Music:StorageLimitBytes=40");
+        // One 5-second song (a 480,044-byte WAV and its Opus) fits, a second doesn't.
+        await using var host = await StartAsync("--Music:StorageLimitBytes=600000");
         using var folder = new TempFolder();
         var owner = await host.OwnerAsync();
         await owner.UploadSongAsync("community", Song(folder, "a.mp3"));
@@ -144,8 +153,9 @@ public sealed class MusicJobsTests
         await bob.UploadSongAsync("community", Song(folder, "bb.mp3"));
         var library = (await bob.GetMusicLibraryAsync())!;
         Assert.Equal([("a", "owner"), ("bb", "bob display")], library.Items.Select(i => (i.Title, i.UploadedByName)));
-        Assert.Equal((new FileInfo(folder.File("a.mp3")).Length + new FileInfo(folder.File("bb.mp3")).Length, 512L * 1024 * 1024),
-            (library.StoredBytes, library.LimitBytes));
+        // Each song counts its uploaded bytes and the Ogg Opus kept beside them.
+        Assert.InRange(library.StoredBytes - new FileInfo(folder.File("a.mp3")).Length - new FileInfo(folder.File("bb.mp3")).Length, 1, 100_000);
+        Assert.Equal((library.Items.Sum(i => i.Bytes), 512L * 1024 * 1024), (library.StoredBytes, library.LimitBytes));
 
         await bob.QueueLibrarySongAsync("community", library.Items[0].Id);
         Assert.Contains((await bob.GetMusicAsync("community")).Queue, t => t.LibraryId == library.Items[0].Id && t.RequestedByName == "bob display");
@@ -156,10 +166,19 @@ public sealed class MusicJobsTests
         Assert.Equal(["a"], (await owner.GetMusicLibraryAsync())!.Items.Select(i => i.Title));
     }
 
-    /// <summary>A file whose bytes differ per name; the stand-in stores songs without decoding them.</summary>
-    static string Song(TempFolder folder, string name)
+    /// <summary>
+    /// A 48 kHz mono 16-bit WAV under the given name (the stand-in reads the bytes, not the name),
+    /// pitched by the name so that songs' bytes differ.
+    /// </summary>
+    static string Song(TempFolder folder, string name, int seconds = 5)
     {
-        File.WriteAllText(folder.File(name), "not really audio: " + name);
+        // 50 frames of 20 ms a second.
+        var pcm = TestAudio.Bytes(TestAudio.Sine(seconds * 50, 8000, name.Sum(c => c)));
+        using var wav = new BinaryWriter(File.Create(folder.File(name)));
+        wav.Write("RIFF"u8); wav.Write(36 + pcm.Length); wav.Write("WAVEfmt "u8); wav.Write(16);
+        // PCM, one channel, 48000 frames and 96000 bytes a second, 2 bytes a frame, 16 bits a sample.
+        wav.Write((short)1); wav.Write((short)1); wav.Write(48000); wav.Write(96000); wav.Write((short)2); wav.Write((short)16);
+        wav.Write("data"u8); wav.Write(pcm.Length); wav.Write(pcm);
         return folder.File(name);
     }
 

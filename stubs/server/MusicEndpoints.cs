@@ -1,15 +1,21 @@
 // Stand-in for the TorveLia chat server: room music per channel and the music library. It keeps
-// uploaded bytes as they came and decodes nothing, so it knows no song's length (DurationSeconds
-// is 0): a song stays current until someone skips, stops or plays the previous one.
+// uploaded bytes as they came and beside them the song as Ogg Opus at 48 kHz, decoded and encoded
+// with FFmpeg through the SoundFlow.Codecs.FFMpeg package; the decoded samples give the song's
+// length, and once that has played the next song becomes current, as a skip does.
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.SignalR;
+using SoundFlow.Codecs.FFMpeg;
+using SoundFlow.Codecs.FFMpeg.Exceptions;
+using SoundFlow.Enums;
+using SoundFlow.Structs;
+using SoundFlow.Utils;
 using TorveLia.Protocol.V1;
 using static TorveLia.Stubs.Server.StandInServer;
 
 namespace TorveLia.Stubs.Server;
 
-/// <summary>An uploaded song as the library keeps it.</summary>
-public sealed record LibrarySong(MusicLibraryItem Item, string Extension, byte[] Bytes);
+/// <summary>An uploaded song as the library keeps it: the bytes as they came and the Ogg Opus the window plays.</summary>
+public sealed record LibrarySong(MusicLibraryItem Item, string Extension, byte[] Bytes, byte[] Opus);
 
 /// <summary>One channel's music: the current song, the waiting songs in arrival order and the last few played.</summary>
 public sealed class MusicRoom {
@@ -35,6 +41,13 @@ public sealed class MusicRoom {
             if (Played.Count > 10) Played.RemoveAt(0);
         }
         (Current, Paused, Position) = (track, false, 0);
+    }
+
+    /// <summary>Moves on to the next song, as a skip does, once the current one has played its whole length.</summary>
+    public bool Advance() {
+        if (Current is null || Paused || Position < Current.DurationSeconds) return false;
+        Play(TakeNext());
+        return true;
     }
 
     public void Pause() => (_offset, Paused) = (Position, true);
@@ -113,42 +126,43 @@ public static class MusicEndpoints {
         MusicRoom Room(string channelId) => rooms.TryGetValue(channelId, out var room) ? room : rooms[channelId] = new();
 
         // Runs one change to a channel's music under the lock (null from the change means it went
-        // through), then tells the channel, recording a new current song as activity.
+        // through; reads and refusals answer their own result), then tells the channel, recording a
+        // new current song as activity. A song that has played its length first gives way to the
+        // next, which the channel hears of as a skip even when the change itself was only a read.
         async Task<IResult> Change(string channelId, HttpContext context, IHubContext<ChatHub> hub, string action,
                 Func<MusicRoom, Account, IResult?> change) {
             ActivityEvent? song = null;
+            IResult? answer;
             lock (state) {
                 if (!state.Channels.TryGetValue(channelId, out var channel)) return Results.NotFound();
                 var room = Room(channelId);
                 var before = room.Current;
-                var refused = change(room, Caller(state, context));
-                if (refused is not null) return refused;
+                var advanced = room.Advance();
+                answer = change(room, Caller(state, context));
+                if (answer is not null && !advanced) return answer;
                 if (room.Current is { } now && now != before) {
                     song = state.Record($"Now playing in {channel.Summary.Name}: {now.Title}, added by {now.RequestedByName}.", "song");
                 }
             }
-            await hub.Clients.Group("channel:" + channelId).SendAsync("MusicControl", channelId, action);
+            await hub.Clients.Group("channel:" + channelId).SendAsync("MusicControl", channelId, answer is null ? action : "skip");
             if (song is not null) await hub.Clients.Group("channel:" + channelId).SendAsync("ActivityReceived", song);
-            return Results.NoContent();
+            return answer ?? Results.NoContent();
         }
 
-        IResult Download(string channelId, string trackId) {
+        IResult Download(string channelId, string trackId, Func<LibrarySong, byte[]> bytes) {
             lock (state) {
                 var room = rooms.GetValueOrDefault(channelId);
                 var track = room?.Waiting.Append(room.Current).FirstOrDefault(t => t?.Id == trackId);
                 return track?.LibraryId is { } id && library.TryGetValue(id, out var song)
-                    ? Results.Bytes(song.Bytes, "application/octet-stream") : Results.NotFound();
+                    ? Results.Bytes(bytes(song), "application/octet-stream") : Results.NotFound();
             }
         }
 
         var music = api.MapGroup("channels/{channelId}/music");
-        music.MapGet("", (string channelId) => {
-            lock (state) {
-                if (!state.Channels.ContainsKey(channelId)) return Results.NotFound();
-                var room = Room(channelId);
-                return Results.Ok(new MusicState(room.Current, room.Position, room.Paused, room.Queue(), room.RandomOrder));
-            }
-        });
+        // A read goes through Change so that a song which has played its length moves the room on.
+        music.MapGet("", (string channelId, HttpContext context, IHubContext<ChatHub> hub) =>
+            Change(channelId, context, hub, "skip", (room, _) =>
+                Results.Ok(new MusicState(room.Current, room.Position, room.Paused, room.Queue(), room.RandomOrder))));
         music.MapPost("upload", async (string channelId, HttpContext context, IHubContext<ChatHub> hub) => {
             // Kestrel's default 30 MB body cap would refuse long songs; the storage limit is the bound.
             if (context.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } size) size.MaxRequestBodySize = limit;
@@ -156,14 +170,18 @@ public static class MusicEndpoints {
             using var body = new MemoryStream();
             await context.Request.Body.CopyToAsync(body);
             if (name.Length == 0 || body.Length == 0) return Error("A song needs a file name and some bytes.");
+            // Transcoded before taking the lock, since a long song takes seconds.
+            if (Transcode(body.ToArray()) is not (var opus, var seconds)) {
+                return Error($"{name} could not be read as audio. Choose an MP3, WAV, FLAC, Ogg, Opus, M4A or AAC file.");
+            }
             return await Change(channelId, context, hub, "upload", (room, caller) => {
                 if (QueueFull(room, caller) is { } full) return full;
-                if (library.Values.Sum(s => s.Item.Bytes) + body.Length > limit) {
+                if (library.Values.Sum(s => s.Item.Bytes) + body.Length + opus.Length > limit) {
                     return Error("Music storage is full. An administrator can delete songs from the music library to make room.");
                 }
                 var item = new MusicLibraryItem(ChatState.NewId(), Path.GetFileNameWithoutExtension(name), caller.Id,
-                    caller.DisplayName, 0, body.Length, DateTimeOffset.UtcNow);
-                library[item.Id] = new LibrarySong(item, Path.GetExtension(name), body.ToArray());
+                    caller.DisplayName, seconds, body.Length + opus.Length, DateTimeOffset.UtcNow);
+                library[item.Id] = new LibrarySong(item, Path.GetExtension(name), body.ToArray(), opus);
                 room.Add(Track(library[item.Id], caller));
                 return null;
             });
@@ -195,9 +213,9 @@ public static class MusicEndpoints {
                 }
                 return null;
             }));
-        // The stand-in decodes nothing: the "decoded" audio is the uploaded file as it came.
-        music.MapGet("{trackId}/source", (string channelId, string trackId) => Download(channelId, trackId));
-        music.MapGet("{trackId}/audio", (string channelId, string trackId) => Download(channelId, trackId));
+        // The source is the file as it came; the decoded audio is its Ogg Opus.
+        music.MapGet("{trackId}/source", (string channelId, string trackId) => Download(channelId, trackId, song => song.Bytes));
+        music.MapGet("{trackId}/audio", (string channelId, string trackId) => Download(channelId, trackId, song => song.Opus));
         music.MapDelete("mine", (string channelId, HttpContext context, IHubContext<ChatHub> hub) =>
             Change(channelId, context, hub, "clear", (room, caller) => {
                 room.Waiting.RemoveAll(t => t.RequestedById == caller.Id);
@@ -251,7 +269,34 @@ public static class MusicEndpoints {
     }
 
     static MusicTrack Track(LibrarySong song, Account caller) =>
-        new(ChatState.NewId(), song.Item.Title, caller.Id, caller.DisplayName, 0, song.Item.Id, song.Extension);
+        new(ChatState.NewId(), song.Item.Title, caller.Id, caller.DisplayName, song.Item.DurationSeconds, song.Item.Id, song.Extension);
+
+    static readonly FFmpegCodecFactory Codecs = new();
+
+    /// <summary>
+    /// The song as Ogg Opus at 48 kHz, the only rate Opus takes, and its length in seconds; null
+    /// when FFmpeg finds no audio in it or can't encode what it found.
+    /// </summary>
+    static (byte[] Opus, double Seconds)? Transcode(byte[] song) {
+        try {
+            // The decoder gives 32-bit floats (the DvdHq hint) at the file's own rate and channels,
+            // though format still names the file's own sample type.
+            using var decoder = Codecs.TryCreateDecoder(new MemoryStream(song), out var format, AudioFormat.DvdHq);
+            if (decoder is null) return null;
+            List<float> pcm = [];
+            var buffer = new float[4096 * format.Channels];
+            int read;
+            while ((read = decoder.Decode(buffer)) > 0) pcm.AddRange(buffer.AsSpan(0, read));
+            if (pcm.Count == 0) return null;
+            using var opus = new MemoryStream();
+            // Disposing the encoder writes the last Ogg pages.
+            using (var encoder = Codecs.CreateEncoder(opus, "opus", format with { Format = SampleFormat.F32, SampleRate = 48000 })!) {
+                encoder.Encode(MathHelper.ResampleLinear([.. pcm], format.Channels, format.SampleRate, 48000));
+            }
+            return (opus.ToArray(), (double)pcm.Count / format.Channels / format.SampleRate);
+        }
+        catch (FFmpegException) { return null; }
+    }
 
     static IResult? QueueFull(MusicRoom room, Account caller) =>
         room.Waiting.Count(t => t.RequestedById == caller.Id) >= MemberWaitingLimit
