@@ -52,11 +52,15 @@ public sealed class WindowsMusicPlayer : IAsyncDisposable
             await DisposeCoreAsync();
             return;
         }
-        // The same track on the same speaker that is still playing only has its volume refreshed.
+        // The same track on the same speaker that is still playing has its volume refreshed, and
+        // follows a seek once the room's position is more than about two seconds from its own.
         if (_player is not null && _volume is not null && _trackId == state.Current.Id && _speakerId == speakerId
             && _player.PlaybackState == PlaybackState.Playing)
         {
             _volume.Volume = Volume;
+            var position = TimeSpan.FromSeconds(state.PositionSeconds);
+            if ((_reader!.CurrentTime - position).Duration() > TimeSpan.FromSeconds(2))
+                _reader.CurrentTime = position < _reader.TotalTime ? position : _reader.TotalTime;
             return;
         }
         // Any other change rebuilds playback from scratch.
