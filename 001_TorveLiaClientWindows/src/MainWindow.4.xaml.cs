@@ -159,13 +159,14 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 StudioPeople.SelectedItem = StudioPeople.Items.Cast<StudioPerson>().FirstOrDefault(p => p.Participant.MemberId == selected);
             }
             StudioPeople.IsEnabled = people.Length > 0;
-            StudioRoleControls.Visibility = selected is not null && _canManageStudio ? Visibility.Visible : Visibility.Collapsed;
+            StudioRoleControls.Visibility = StudioPeople.SelectedItem is StudioPerson && _canManageStudio ? Visibility.Visible : Visibility.Collapsed;
             // Saved recordings are fetched only for members who can create accounts; for others
             // the list is left as it was.
             if (CanCreateAccounts)
             {
                 var recordingId = (RecordingsList.SelectedItem as SavedRecording)?.Recording.Id;
                 var recordings = (await _connection.GetRecordingsAsync(channelId)).Select(r => new SavedRecording(r)).ToArray();
+                if (_joinedChannel?.Channel.Id != channelId) return;
                 if (!RecordingsList.Items.Cast<SavedRecording>().SequenceEqual(recordings))
                 {
                     RecordingsList.ItemsSource = recordings;

@@ -10,12 +10,13 @@ public sealed class NotificationAudio : IAsyncDisposable
     private DateTimeOffset _lastDm;
     public async Task PlayAsync(string cue, string deviceId, float volume, bool suppressAfterDirectMessage = true)
     {
+        // Channel message and mention cues are skipped for 5 s after a direct message cue, without
+        // cutting short the cue that is playing.
+        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessageV1 or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDm < TimeSpan.FromSeconds(5)) return;
         // A new cue cancels the wait of the one playing; each cue gets at most 2 s.
         _current?.Cancel();
         var token = new CancellationTokenSource(2000);
         _current = token;
-        // Channel message and mention cues are skipped for 5 s after a direct message cue.
-        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessageV1 or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDm < TimeSpan.FromSeconds(5)) return;
         if (cue == Client.Core.Audio.MessageSoundCue.DirectMessage) _lastDm = DateTimeOffset.UtcNow;
         using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDevice(deviceId);

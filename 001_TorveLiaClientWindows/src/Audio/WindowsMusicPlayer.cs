@@ -30,7 +30,7 @@ public sealed class WindowsMusicPlayer : IAsyncDisposable
             var clamped = Math.Clamp(value, 0f, 1f);
             Volatile.Write(ref _requestedVolume, clamped);
             // Applies at once when playback exists; otherwise it is used on the next start.
-            if (_volume is not null) _volume.Volume = clamped;
+            _volume?.Volume = clamped;
         }
     }
 

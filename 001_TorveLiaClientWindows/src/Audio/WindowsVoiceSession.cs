@@ -29,10 +29,10 @@ public sealed class WindowsVoiceSession(
         if (channels is not (1 or 2))
             throw new ArgumentOutOfRangeException(nameof(channels));
         _audioChannels = channels;
-        // The encoder is swapped under the capture lock so a running capture callback never sees a
-        // half-replaced encoder; buffered partial PCM in the old encoder is dropped.
+        // A running capture keeps its recorder's format, so its encoder stays until the stop makes
+        // a fresh one with this count; otherwise the encoder is swapped under the capture lock.
         lock (_captureGate)
-            _frameEncoder = new(channels);
+            if (_recorder is null) _frameEncoder = new(channels);
     }
     private readonly MMDeviceEnumerator _enumerator = new();
     private readonly VoiceFrameMixer _mixer = new();
@@ -187,8 +187,10 @@ public sealed class WindowsVoiceSession(
             _captureDevice = microphone;
             _echoReferenceDevice = echoReference;
             _outbound = outbound;
+            _sendTask = SendFramesAsync(channelId, outbound.Reader);
             // Echo-cancelling capture can build yet fail only on start. In that case one retry is
-            // made with plain capture on the same outbound channel; a second failure propagates.
+            // made with plain capture on the same outbound channel; a second failure stops the
+            // transmission and propagates.
             try { recorder.StartRecording(); }
             catch (Exception error) when (echoCancellationRequested && MicrophoneStartup.IsDeviceFailure(error))
             {
@@ -199,8 +201,8 @@ public sealed class WindowsVoiceSession(
                 _recorder = recorder;
                 recorder.StartRecording();
             }
-            _sendTask = SendFramesAsync(channelId, outbound.Reader);
         }
+        catch { await StopTransmittingCoreAsync(); throw; }
         finally { _stateGate.Release(); }
     }
 
