@@ -268,12 +268,14 @@ public sealed class ClientConnectionService : IAsyncDisposable {
         cancellationToken.ThrowIfCancellationRequested();
         // Frames are accepted only for the channel currently joined and only while a transport
         // exists; the comparison is ordinal. A transport still negotiating passes this check.
-        if (!string.Equals(channelId, _joinedChannelId, StringComparison.Ordinal) || _voiceTransport is null) {
+        // The transport is read once, because a reconnect or boot may clear it on another thread.
+        var transport = _voiceTransport;
+        if (!string.Equals(channelId, _joinedChannelId, StringComparison.Ordinal) || transport is null) {
             throw new InvalidOperationException("Join the voice channel first.");
         }
         // Sending is synchronous on the datagram transport, so this returns a completed task, and
         // the token is checked only before sending.
-        _voiceTransport.Send(sequence, opusData);
+        transport.Send(sequence, opusData);
         return Task.CompletedTask;
     }
 
@@ -355,9 +357,12 @@ public sealed class ClientConnectionService : IAsyncDisposable {
         if (!response.IsSuccessStatusCode) {
             // Rate limiting (429) gets a fixed message. Other failures use the server's "error"
             // field when the body carries one, with a generic fallback.
+            string? error = null;
+            try { error = (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())?.GetValueOrDefault("error"); }
+            catch (System.Text.Json.JsonException) { }
             var message = response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
                 ? "Too many registration attempts. Try again later."
-                : (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())?.GetValueOrDefault("error") ?? "Registration could not be submitted.";
+                : error ?? "Registration could not be submitted.";
             throw new HttpRequestException(message, null, response.StatusCode);
         }
         return await response.Content.ReadFromJsonAsync<RegistrationReceipt>()
@@ -518,9 +523,10 @@ public sealed class ClientConnectionService : IAsyncDisposable {
         // Only a 400 carries a readable "error" message; other failures fall through to
         // EnsureSuccessStatusCode.
         if (response.StatusCode == System.Net.HttpStatusCode.BadRequest) {
-            var error = (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())
-                ?.GetValueOrDefault("error") ?? "The song could not be added.";
-            throw new HttpRequestException(error, null, response.StatusCode);
+            string? error = null;
+            try { error = (await response.Content.ReadFromJsonAsync<Dictionary<string, string>>())?.GetValueOrDefault("error"); }
+            catch (System.Text.Json.JsonException) { }
+            throw new HttpRequestException(error ?? "The song could not be added.", null, response.StatusCode);
         }
         response.EnsureSuccessStatusCode();
     }
