@@ -1,15 +1,3 @@
-using System;
-using System.Buffers;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
-using TorveLia.Protocol;
-using TorveLia.Protocol.V1;
-
 namespace TorveLia.Protocol.V1;
 
 /// <summary>
