@@ -7,7 +7,7 @@ namespace TorveLia.Client.Core.Audio;
 /// </summary>
 public static class MessageSoundCue
 {
-    public const string ChannelMessageV1 = "click";
+    public const string ChannelMessage = "click";
     public const string ChannelMention = "click";
     public const string DirectMessage = "chat_alert";
 }

@@ -116,7 +116,7 @@ public sealed class SecureVoiceTransport : IDisposable
                     var sequence = BinaryPrimitives.ReadInt64BigEndian(plaintext.AsSpan(5));
                     // Negative sequences are dropped; the frame payload is a copy, so reusing the
                     // plaintext buffer is fine.
-                    if (sequence >= 0) FrameReceived?.Invoke(new VoiceFrame(_channelId, known.MemberId, sequence, plaintext[13..length], known.StreamId));
+                    if (sequence >= 0) FrameReceived?.Invoke(new VoiceFrame(_channelId, known.MemberId, sequence, plaintext[VoiceDatagramCipher.RelayedHeaderBytes..length], known.StreamId));
                 }
             }
         }
@@ -199,7 +199,7 @@ public sealed class SecureVoiceTransport : IDisposable
 }
 
 /// <summary>Authenticated AES-GCM datagrams with a per-invite session identifier and 64-packet replay window.</summary>
-public sealed partial class VoiceDatagramCipher : IDisposable
+public sealed class VoiceDatagramCipher : IDisposable
 {
     private readonly Guid _sessionId;
     /// <summary>One encoded Opus payload maximum.</summary>
@@ -234,15 +234,15 @@ public sealed partial class VoiceDatagramCipher : IDisposable
         // A packet needs header, tag and at least one payload byte, e.g. more than 40 bytes and at
         // most 1,053.
         if (packet.Length <= HeaderBytes + TagBytes || packet.Length > MaxPacketBytes) return false;
-        // The first 16 bytes hold the session GUID; TagBytes is used here only as that length.
-        id = new Guid(packet[..TagBytes]); return true;
+        // The first 16 bytes hold the session GUID.
+        id = new Guid(packet[..16]); return true;
     }
     /// <summary>Opens a datagram, rejecting tampering, a different session, or a counter already seen within the replay window.</summary>
     public bool TryOpen(ReadOnlySpan<byte> packet, Span<byte> plaintext, out int length, out ulong counter)
     {
         length = 0; counter = 0; if (!TryReadSession(packet, out var id) || id != _sessionId) return false;
         // A zero counter is never valid.
-        var received = BinaryPrimitives.ReadUInt64BigEndian(packet.Slice(TagBytes, 8));
+        var received = BinaryPrimitives.ReadUInt64BigEndian(packet.Slice(16, 8));
         if (received == 0) return false;
         // Age is how far behind the highest accepted counter this one is; newer counters have age
         // 0.
@@ -270,7 +270,7 @@ public sealed partial class VoiceDatagramCipher : IDisposable
         // Counters start at 1 and rise by one per packet, so a nonce never repeats under this key.
         var counter = ++_sent;
         _sessionId.TryWriteBytes(packet);
-        BinaryPrimitives.WriteUInt64BigEndian(packet.Slice(TagBytes, 8), counter);
+        BinaryPrimitives.WriteUInt64BigEndian(packet.Slice(16, 8), counter);
         Span<byte> nonce = stackalloc byte[12]; nonce.Clear(); packet.Slice(16, 8).CopyTo(nonce[4..]);
         _cipher.Encrypt(nonce, plaintext, packet.Slice(HeaderBytes, plaintext.Length), packet.Slice(HeaderBytes + plaintext.Length, TagBytes), packet[..HeaderBytes]);
         return HeaderBytes + plaintext.Length + TagBytes;

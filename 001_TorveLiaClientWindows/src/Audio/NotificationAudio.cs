@@ -12,7 +12,7 @@ public sealed class NotificationAudio : IAsyncDisposable
     {
         // Channel message and mention cues are skipped for 5 s after a direct message cue, without
         // cutting short the cue that is playing.
-        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessageV1 or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDm < TimeSpan.FromSeconds(5)) return;
+        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessage or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDm < TimeSpan.FromSeconds(5)) return;
         // A new cue cancels the wait of the one playing; each cue gets at most 2 s.
         _current?.Cancel();
         var token = new CancellationTokenSource(2000);
