@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace TorveLia.Client.Core.Connection;
 
 /// <summary>
