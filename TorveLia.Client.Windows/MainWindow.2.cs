@@ -1,18 +1,9 @@
 namespace TorveLia.Client.Windows
 {
-    using System;
     using System.Linq;
     using System.Net.Http;
-    using System.Net.Http.Json;
-    using System.Net.Sockets;
     using System.Threading.Tasks;
     using System.Windows;
-    using System.Windows.Automation;
-    using System.Windows.Automation.Peers;
-    using System.Windows.Controls;
-    using System.Windows.Data;
-    using System.Windows.Threading;
-    using TorveLia.Client.Windows.Models;
     using TorveLia.Protocol.V1;
 
     public partial class MainWindow : Window

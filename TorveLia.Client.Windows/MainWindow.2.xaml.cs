@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Net.Http.Json;
 using System.Windows;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using System.Windows.Threading;
 using TorveLia.Client.Core.Audio;
 using TorveLia.Client.Core.Connection;
@@ -11,10 +10,7 @@ using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Client.Windows.Security;
 using TorveLia.Protocol.V1;
-using RegistrationSummary = TorveLia.Protocol.V1.RegistrationSummary;
 using Key = System.Windows.Input.Key;
-using ModifierKeys = System.Windows.Input.ModifierKeys;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace TorveLia.Client.Windows;
 

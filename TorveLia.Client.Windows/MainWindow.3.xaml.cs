@@ -1,16 +1,10 @@
-using System.IO;
 using System.Windows;
 using System.Text.Json;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using TorveLia.Client.Core.Audio;
 using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
-using TorveLia.Client.Windows.Security;
 using NAudio.CoreAudioApi;
-using TorveLia.Client.Core.Connection;
-using TorveLia.Protocol.V1;
 
 namespace TorveLia.Client.Windows;
 

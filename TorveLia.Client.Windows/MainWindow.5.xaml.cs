@@ -1,35 +1,15 @@
 using System.ComponentModel;
-using System.Drawing;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Linq;
-using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Automation.Provider;
-using TorveLia.Client.Core.Audio;
-using TorveLia.Client.Core.Connection;
 using TorveLia.Protocol.V1;
-using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using GroupBox = System.Windows.Controls.GroupBox;
-using Label = System.Windows.Controls.Label;
-using ListBox = System.Windows.Controls.ListBox;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
-using Orientation = System.Windows.Controls.Orientation;
-using Slider = System.Windows.Controls.Slider;
-using TabControl = System.Windows.Controls.TabControl;
-using Point = System.Windows.Point;
-using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace TorveLia.Client.Windows;
 

@@ -1,17 +1,10 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using TorveLia.Client.Core.Audio;
-using TorveLia.Client.Core.Connection;
-using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Protocol.V1;
-using WinForms = System.Windows.Forms;
 
 namespace TorveLia.Client.Windows;
 

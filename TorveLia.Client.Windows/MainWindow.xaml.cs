@@ -1,15 +1,8 @@
-using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.IO;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
-using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Threading;
 using TorveLia.Client.Core.Audio;
 using TorveLia.Client.Core.Connection;
 using TorveLia.Client.Windows.Audio;
@@ -17,7 +10,6 @@ using TorveLia.Client.Windows.Security;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Protocol.V1;
 using VoiceSession = TorveLia.Client.Windows.Audio.WindowsVoiceSession;
-using WpfClipboard = System.Windows.Clipboard;
 
 namespace TorveLia.Client.Windows;
 

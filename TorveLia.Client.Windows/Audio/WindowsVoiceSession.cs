@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net.Http;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.SignalR;
 using NAudio.CoreAudioApi;
