@@ -379,4 +379,3 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         public override string ToString() => Label;
     }
 }
-#pragma warning restore CS0618
