@@ -122,7 +122,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             await _connection.ChangeDisplayNameAsync(dialog.Value);
             // The admin member list shows display names, so it is reloaded after a rename, but
-            // only for users who can create accounts.
+            // only for users with administration rights.
             await RefreshAdminMembersIfAllowedAsync();
             Announce("Display name updated.");
         }
@@ -134,7 +134,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async Task RefreshAdminMembersIfAllowedAsync()
     {
-        if (CanCreateAccounts)
+        if (HasAdministrationRights)
         {
             await RefreshAdminMembersAsync();
         }
@@ -357,7 +357,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         var menu = ChannelBrowser.ContextMenu!;
         menu.Items.Clear();
-        if (ChannelBrowser.SelectedItem is ChannelTreeViewModel channel && CanCreateAccounts)
+        if (ChannelBrowser.SelectedItem is ChannelTreeViewModel channel && HasAdministrationRights)
         {
             var rename = new MenuItem { Header = "Rename channel" };
             // Dialogs are started through the dispatcher so they open after the context menu has

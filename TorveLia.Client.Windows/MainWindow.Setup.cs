@@ -96,7 +96,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Drafts being sent from conversation windows, by member id; the send callback fills and
     /// clears an entry around each send.
     /// </summary>
-    readonly Dictionary<string, string> _sendingPrivateWindows = [];
+    readonly Dictionary<string, string> _sendingPrivateDrafts = [];
     readonly NotificationAudio _notificationAudio = new();
     readonly Dictionary<string, HashSet<string>> _soundPresence = [];
     readonly Dictionary<string, DateTimeOffset> _typingAlerts = [];
@@ -134,8 +134,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             MinHeight = 560;
         }
 
-        var preferencePath = Path.Combine(DataDirectory, "audio-preferences.json");
-        _preferenceStore = new JsonMemberAudioPreferenceStore(preferencePath);
+        _preferenceStore = new JsonMemberAudioPreferenceStore(Path.Combine(DataDirectory, "audio-preferences.json"));
         _audioDeviceStore = new JsonAudioDevicePreferenceStore(Path.Combine(DataDirectory, "audio-devices.json"));
 
         _credentialStore = new WindowsCredentialStore(Path.Combine(DataDirectory, "sign-in.dat"));
@@ -291,14 +290,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         };
     }
 
-    public bool CanCreateAccounts
-    {
-        get
-        {
-            var role = _connection.CurrentMember?.Role;
-            return role is "owner" or "administrator";
-        }
-    }
+    public bool HasAdministrationRights => _connection.CurrentMember?.Role is "owner" or "administrator";
 
     public bool IsOwner => _connection.CurrentMember?.Role == "owner";
 

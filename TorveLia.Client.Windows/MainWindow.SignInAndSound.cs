@@ -168,11 +168,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             _channelRefreshTimer.Start();
             _musicTimer.Start();
 
-            OnPropertyChanged(nameof(CanCreateAccounts));
+            OnPropertyChanged(nameof(HasAdministrationRights));
             OnPropertyChanged(nameof(IsOwner));
 
             await RefreshSessionsAsync();
-            if (CanCreateAccounts)
+            if (HasAdministrationRights)
                 await RefreshAdminMembersAsync();
             try
             {
@@ -199,7 +199,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             }
 
             ChannelBrowser.Focus();
-            if (CanCreateAccounts && RegistrationList.Items.Count > 0)
+            if (HasAdministrationRights && RegistrationList.Items.Count > 0)
                 Announce($"{RegistrationList.Items.Count} account requests await approval in Account.");
         }
         catch (System.Net.Http.HttpRequestException)
@@ -364,7 +364,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 suppressAfterDirectMessage)
             : Task.CompletedTask;
 
-    private void ChatSounds_Changed(object sender, RoutedEventArgs e)
+    private void NotificationSounds_Changed(object sender, RoutedEventArgs e)
     {
         // Turning notifications off also stops a cue that is already playing.
         if (NotificationSounds.IsChecked != true) _notificationAudio.Stop();

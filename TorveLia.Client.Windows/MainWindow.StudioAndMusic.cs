@@ -53,7 +53,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // start be attempted once per grant, not on every refresh.
             if (mayBroadcast && !_podcastMaySpeak) _microphoneStartFailed = false;
             _podcastMaySpeak = mayBroadcast;
-            _canManageStudio = CanCreateAccounts || self?.Role is "host" or "co-host" or "producer";
+            _canManageStudio = HasAdministrationRights || self?.Role is "host" or "co-host" or "producer";
             AnnounceRaisedHands(channelId, state.Participants);
             ConsentToggle.IsChecked = consented;
             ConsentToggle.Content = consented ? "Withdraw consent" : "Consent to recording";
@@ -78,9 +78,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 // The three-second grace period keeps the warning from firing before any audio
                 // could reasonably arrive, and the recording id makes it fire at most once per
                 // recording.
-                if (state.ElapsedSeconds >= 3 && self?.AudioCaptured != true && _audioWarningRecording != state.RecordingId)
+                if (state.ElapsedSeconds >= 3 && self?.AudioCaptured != true && _audioWarningRecordingId != state.RecordingId)
                 {
-                    _audioWarningRecording = state.RecordingId;
+                    _audioWarningRecordingId = state.RecordingId;
                     // Push-to-talk keys are listed from F1, so selected index 0 reads as F1, index
                     // 3 as F4.
                     Announce(MicrophoneMode.SelectedIndex == 0 ? $"No microphone audio captured. Hold F{PushToTalkKey.SelectedIndex + 1} to speak, or choose Open microphone in Audio." : "No microphone audio captured. Check your selected microphone and input level in Audio.", true);
@@ -100,9 +100,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             }
             StudioPeople.IsEnabled = people.Length > 0;
             StudioRoleControls.Visibility = StudioPeople.SelectedItem is StudioPerson && _canManageStudio ? Visibility.Visible : Visibility.Collapsed;
-            // Saved recordings are fetched only for members who can create accounts; for others
+            // Saved recordings are fetched only for members with administration rights; for others
             // the list is left as it was.
-            if (CanCreateAccounts)
+            if (HasAdministrationRights)
             {
                 var recordingId = (RecordingsList.SelectedItem as SavedRecording)?.Recording.Id;
                 var recordings = (await _connection.GetRecordingsAsync(channelId)).Select(r => new SavedRecording(r)).ToArray();

@@ -345,7 +345,7 @@ public partial class MainWindow
                 string.Equals(message.RecipientId, _connection.CurrentMember?.Id,
                     StringComparison.Ordinal))
             {
-                openedDraft = _sendingPrivateWindows.TryGetValue(other, out var draft)
+                openedDraft = _sendingPrivateDrafts.TryGetValue(other, out var draft)
                     ? draft : null;
                 opened = openedDraft is not null && !string.IsNullOrWhiteSpace(openedDraft);
             }
@@ -399,7 +399,7 @@ public partial class MainWindow
         {
             // The draft is listed while it is sent, so a reply that arrives meanwhile counts as an
             // open conversation even if this window has closed.
-            _sendingPrivateWindows[memberId] = text;
+            _sendingPrivateDrafts[memberId] = text;
             try
             {
                 if (_designPreview)
@@ -418,7 +418,7 @@ public partial class MainWindow
                     await _connection.SendPrivateMessageAsync(memberId, text);
                 }
             }
-            finally { _sendingPrivateWindows.Remove(memberId); }
+            finally { _sendingPrivateDrafts.Remove(memberId); }
         }, _designPreview ? null : () => _connection.NotifyTypingAsync(memberId))
         {
             ShowActivated = activate
@@ -507,7 +507,7 @@ public partial class MainWindow
 
     private async Task RefreshRegistrationsAsync()
     {
-        if (!CanCreateAccounts) { return; }
+        if (!HasAdministrationRights) { return; }
         try
         {
             var selectedId = (RegistrationList.SelectedItem as RegistrationRow)?.Request.Id;

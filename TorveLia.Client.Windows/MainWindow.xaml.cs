@@ -9,7 +9,6 @@ using TorveLia.Client.Windows.Audio;
 using TorveLia.Client.Windows.Security;
 using TorveLia.Client.Windows.Models;
 using TorveLia.Protocol.V1;
-using VoiceSession = TorveLia.Client.Windows.Audio.WindowsVoiceSession;
 
 namespace TorveLia.Client.Windows;
 
@@ -19,7 +18,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private readonly ClientConnectionService _connection;
     private readonly string _deviceId;
     private readonly bool _designPreview;
-    private readonly VoiceSession _voice;
+    private readonly WindowsVoiceSession _voice;
     private readonly JsonAudioDevicePreferenceStore _audioDeviceStore;
     private readonly WindowsCredentialStore _credentialStore = new();
     private bool _checkingAccountNotices;
@@ -28,7 +27,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private bool? _studioWasRecording;
     private string? _missingMicrophoneId;
     private bool _hearYourselfRequested;
-    private string? _audioWarningRecording;
+    private string? _audioWarningRecordingId;
     private bool _recordingOpenMicrophone;
     private bool _canManageStudio;
     private int _studioStateRevision;
@@ -105,11 +104,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _checkingAccountNotices = true;
         try
         {
-            // Once signed in there is no receipt to check. Only members with account rights
+            // Once signed in there is no receipt to check. Only members with administration rights
             // refresh the pending registrations.
             if (_connection.IsAuthenticated)
             {
-                if (CanCreateAccounts) await RefreshRegistrationsAsync();
+                if (HasAdministrationRights) await RefreshRegistrationsAsync();
                 return;
             }
             var receipt = await _registrationReceiptStore.GetAsync();
@@ -340,7 +339,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         "Ctrl+Shift+Page Up: Raise music volume by 5.",
         "Ctrl+Shift+Page Down: Lower music volume by 5.",
         "Escape: Close a dialog."
-    }.Concat(CanCreateAccounts ? ModerationShortcutLines : []));
+    }.Concat(HasAdministrationRights ? ModerationShortcutLines : []));
 
     /// <summary>
     /// With no kick key assigned, no moderation shortcut lines are listed.
@@ -357,7 +356,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (ChannelBrowser.SelectedItem is not MemberViewModel member || _browsedChannel is not { } channel)
         { Announce("Select a member in a channel first.", true); return; }
         // Owners and the current member can never be kicked from here.
-        if (!CanCreateAccounts || member.Role == "owner" || member.MemberId == _connection.CurrentMember?.Id)
+        if (!HasAdministrationRights || member.Role == "owner" || member.MemberId == _connection.CurrentMember?.Id)
         { Announce("You cannot kick that member.", true); return; }
         await KickTargetMemberAsync(member, channel.Channel.Id);
     }
@@ -366,7 +365,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (ChannelBrowser.SelectedItem is not MemberViewModel member)
         { Announce("Select a member in a channel first.", true); return; }
-        if (!CanCreateAccounts || member.Role == "owner" || member.MemberId == _connection.CurrentMember?.Id)
+        if (!HasAdministrationRights || member.Role == "owner" || member.MemberId == _connection.CurrentMember?.Id)
         { Announce("You cannot ban that member.", true); return; }
         // The dialog is told whether you are the owner.
         using var dialog = new BanDurationDialog(this, member.DisplayName, IsOwner);
@@ -430,9 +429,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private async Task RunMusicCommandAsync(string action)
     {
         if (_joinedChannel is not { } channel) { Announce("Join a channel first.", true); return; }
-        // Members without account rights may only use these playback actions; any other action
+        // Members without administration rights may only use these playback actions; any other action
         // needs administration.
-        if (!CanCreateAccounts && action is not ("pause" or "resume" or "stop" or "toggle" or "skip"))
+        if (!HasAdministrationRights && action is not ("pause" or "resume" or "stop" or "toggle" or "skip"))
         { Announce("That playback action requires administration.", true); return; }
         try
         {

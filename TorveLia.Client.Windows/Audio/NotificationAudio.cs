@@ -7,17 +7,17 @@ public sealed class NotificationAudio : IAsyncDisposable
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
     private CancellationTokenSource? _current;
-    private DateTimeOffset _lastDm;
+    private DateTimeOffset _lastDirectMessage;
     public async Task PlayAsync(string cue, string deviceId, float volume, bool suppressAfterDirectMessage = true)
     {
         // Channel message and mention cues are skipped for 5 s after a direct message cue, without
         // cutting short the cue that is playing.
-        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessage or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDm < TimeSpan.FromSeconds(5)) return;
+        if (suppressAfterDirectMessage && cue is Client.Core.Audio.MessageSoundCue.ChannelMessage or Client.Core.Audio.MessageSoundCue.ChannelMention && DateTimeOffset.UtcNow - _lastDirectMessage < TimeSpan.FromSeconds(5)) return;
         // A new cue cancels the wait of the one playing; each cue gets at most 2 s.
         _current?.Cancel();
         var token = new CancellationTokenSource(2000);
         _current = token;
-        if (cue == Client.Core.Audio.MessageSoundCue.DirectMessage) _lastDm = DateTimeOffset.UtcNow;
+        if (cue == Client.Core.Audio.MessageSoundCue.DirectMessage) _lastDirectMessage = DateTimeOffset.UtcNow;
         using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDevice(deviceId);
         using var source = new AudioFileReader(NotificationSound.ResourcePath(cue)) { Volume = Math.Clamp(volume, .05f, 1f) };

@@ -19,8 +19,8 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
     private MMDevice? _speaker;
     private string? _microphoneId;
     private string? _speakerId;
-    private VolumeSampleProvider? _level;
-    private long _lastLevel;
+    private VolumeSampleProvider? _volumeProvider;
+    private long _lastLevelReport;
     private float _volume = 1;
 
     public event Action<float>? LevelChanged;
@@ -36,7 +36,7 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
         {
             // Range 0 to 2; applies at once while running.
             _volume = Math.Clamp(value, 0, 2);
-            if (_level is not null) _level.Volume = _volume;
+            if (_volumeProvider is not null) _volumeProvider.Volume = _volume;
         }
     }
 
@@ -90,9 +90,9 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
                                 var now = Environment.TickCount64;
                                 // Level is reported at most every 100 ms; a peak of 16384 reports
                                 // 0.5.
-                                if (now - _lastLevel >= 100)
+                                if (now - _lastLevelReport >= 100)
                                 {
-                                    _lastLevel = now;
+                                    _lastLevelReport = now;
                                     var peak = 0;
                                     foreach (var sample in decoded) peak = Math.Max(peak, Math.Abs((int)sample));
                                     LevelChanged?.Invoke(peak / 32768f);
@@ -110,7 +110,7 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
                     // Only errors from the current capture are reported.
                     if (args.Exception is { } error && _capture == capture) Failed?.Invoke(error);
                 };
-                _level = new VolumeSampleProvider(buffer.ToSampleProvider()) { Volume = _volume };
+                _volumeProvider = new VolumeSampleProvider(buffer.ToSampleProvider()) { Volume = _volume };
                 var output = new WasapiPlayerBuilder()
                     .WithDevice(_speaker)
                     .WithSharedMode()
@@ -123,7 +123,7 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
                     // Only errors from the current output are reported.
                     if (args.Exception is { } error && _output == output) Failed?.Invoke(error);
                 };
-                _output.Init(_level.ToWaveProvider());
+                _output.Init(_volumeProvider.ToWaveProvider());
                 _output.Play();
                 capture.StartRecording();
                 // Ids are stored only after both devices start, so a failed start never counts as
@@ -160,7 +160,7 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
         _output = null;
         _microphone = null;
         _speaker = null;
-        _level = null;
+        _volumeProvider = null;
         _microphoneId = null;
         _speakerId = null;
         try
