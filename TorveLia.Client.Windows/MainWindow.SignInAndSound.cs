@@ -245,14 +245,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             foreach (var device in _audio.GetDevices(DataFlow.Render))
                 Speakers.Add(device);
 
-            var cachedMicrophoneId = selectedMicrophoneId;
             // The system default is used only when no microphone id is known at all.
-            var effectiveMicrophoneId = cachedMicrophoneId
+            var effectiveMicrophoneId = selectedMicrophoneId
                 ?? _audio.GetDefaultDeviceId(DataFlow.Capture);
             MicrophoneList.SelectedItem = Microphones.FirstOrDefault(item => item.Id == effectiveMicrophoneId);
             // If the wanted microphone is absent, its id is kept so the choice survives and is
             // reselected when the device returns. A match clears it.
-            _missingMicrophoneId = MicrophoneList.SelectedItem is null ? cachedMicrophoneId : null;
+            _missingMicrophoneId = MicrophoneList.SelectedItem is null ? selectedMicrophoneId : null;
             // If the saved speaker is gone, the first listed speaker is used, so cues still have
             // an output.
             SpeakerList.SelectedItem = Speakers.FirstOrDefault(item => item.Id == selectedSpeakerId)

@@ -369,7 +369,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         public override string ToString() => Label;
     }
 
-    private sealed partial record SavedRecording(RecordingSummary Recording)
+    private sealed record SavedRecording(RecordingSummary Recording)
     {
         /// <summary>
         /// A recording with zero audio tracks is flagged so the user knows it holds no sound.

@@ -54,7 +54,7 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
                 _microphone = enumerator.GetDevice(microphoneId);
                 _speaker = enumerator.GetDevice(speakerId);
                 // 48 kHz, 16-bit mono for capture and for the playback buffer.
-                var format = new WaveFormat(48_000, 16, 1);
+                var format = new WaveFormat(Client.Core.Audio.OpusVoiceEncoder.SampleRate, 16, Client.Core.Audio.OpusVoiceEncoder.Channels);
                 // Holds 200 ms; on overflow new audio is dropped, and ReadFully gives silence when
                 // empty so output keeps running.
                 var buffer = new BufferedWaveProvider(format, bufferDuration: TimeSpan.FromMilliseconds(200))
@@ -62,8 +62,8 @@ public sealed class WindowsMicrophoneMonitor : IAsyncDisposable
                     DiscardOnBufferOverflow = true,
                     ReadFully = true
                 };
-                var encoder = new Client.Core.Audio.PcmVoiceFrameEncoder(1);
-                var decoder = new Client.Core.Audio.OpusVoiceDecoder(1);
+                var encoder = new Client.Core.Audio.PcmVoiceFrameEncoder(Client.Core.Audio.OpusVoiceEncoder.Channels);
+                var decoder = new Client.Core.Audio.OpusVoiceDecoder(Client.Core.Audio.OpusVoiceEncoder.Channels);
                 var capture = new WasapiRecorderBuilder()
                     .WithDevice(_microphone)
                     .WithSharedMode()

@@ -39,8 +39,8 @@ public sealed class WindowsVoiceSession(
     private readonly ConcurrentDictionary<string, byte> _loadingPreferences = new(StringComparer.Ordinal);
     private readonly SemaphoreSlim _stateGate = new(1, 1);
     private readonly object _captureGate = new();
-    private PcmVoiceFrameEncoder _frameEncoder = new(1);
-    private int _audioChannels = 1;
+    private PcmVoiceFrameEncoder _frameEncoder = new(OpusVoiceEncoder.Channels);
+    private int _audioChannels = OpusVoiceEncoder.Channels;
     private WasapiPlayer? _player;
     private MMDevice? _playbackDevice;
     private BufferedWaveProvider? _playbackBuffer;
@@ -59,7 +59,6 @@ public sealed class WindowsVoiceSession(
     private string? _channelId;
     private bool _disposed;
     private long _playbackTicks;
-    private bool _echoWarningShown;
 
     public bool IsTransmitting => _recorder is not null;
 
@@ -92,7 +91,7 @@ public sealed class WindowsVoiceSession(
             {
                 // Playback is always 48 kHz 16-bit stereo regardless of the capture channel count;
                 // the mixer output is fed straight into this buffer.
-                var format = new WaveFormat(48000, 16, 2);
+                var format = new WaveFormat(OpusVoiceEncoder.SampleRate, 16, VoiceFrameMixer.OutputChannels);
                 // Holds at most 500 ms; overflow drops new samples instead of growing, and
                 // ReadFully pads with silence so the player never starves.
                 _playbackBuffer = new(format, TimeSpan.FromMilliseconds(500))
@@ -176,11 +175,10 @@ public sealed class WindowsVoiceSession(
             // reference instead.
             try { echoReference = _enumerator.GetDevice(speakerId); }
             catch (ArgumentException) { AudioDiagnosticLog.Write("Echo reference unavailable; recording microphone normally", default); }
-            var format = new WaveFormat(48000, 16, _audioChannels);
-            var capturedRecorder = BuildRecorder(microphone, echoReference ?? microphone, format, out var echoCancellationRequested);
+            var format = new WaveFormat(OpusVoiceEncoder.SampleRate, 16, _audioChannels);
+            var recorder = BuildRecorder(microphone, echoReference ?? microphone, format, out var echoCancellationRequested);
             var outbound = Channel.CreateUnbounded<OutboundFrame>(new() { SingleReader = true, SingleWriter = true });
 
-            var recorder = capturedRecorder;
             AttachRecorder(recorder, outbound.Writer);
             _recorder = recorder;
             _captureDevice = microphone;

@@ -8,7 +8,7 @@ public sealed class MemberViewModel : INotifyPropertyChanged
     /// <summary>
     /// Defaults are 100 percent volume and 0 balance.
     /// </summary>
-    private int _volumePercent = 100;
+    private int _volumePercent = Client.Core.Audio.MemberAudioPreference.DefaultVolumePercent;
     private int _balancePercent;
     private bool _isPersonallyMuted;
     private bool _normalizeVolume;
