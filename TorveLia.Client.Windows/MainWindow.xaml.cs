@@ -429,8 +429,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private async Task RunMusicCommandAsync(string action)
     {
         if (_joinedChannel is not { } channel) { Announce("Join a channel first.", true); return; }
-        // Members without administration rights may only use these playback actions; any other action
-        // needs administration.
+        // Members without administration rights may only use these playback actions; any other
+        // action needs administration.
         if (!HasAdministrationRights && action is not ("pause" or "resume" or "stop" or "toggle" or "skip"))
         { Announce("That playback action requires administration.", true); return; }
         try
